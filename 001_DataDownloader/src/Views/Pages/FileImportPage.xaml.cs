@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DataDownloader.Views.Pages;
+
+public partial class FileImportPage : UserControl
+{
+    public FileImportPage()
+    {
+        InitializeComponent();
+    }
+}
