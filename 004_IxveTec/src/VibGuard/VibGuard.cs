@@ -267,7 +267,7 @@ public sealed class VibGuardExporter
     /// <c>yyyy-MM-dd'T'HH:mm:ss'Z'</c>, as milliseconds since the Unix epoch. A missing or
     /// unreadable time is refused.
     /// </summary>
-    private static long EpochMilliseconds(XElement? list)
+    internal static long EpochMilliseconds(XElement? list)
     {
         var text = list is null ? string.Empty : Attribute(list, "time");
 
