@@ -1,11 +1,5 @@
-using SeldaLin.Bundled;
-using SeldaLin.Capture;
-using SeldaLin.Definitions;
-using SeldaLin.Device;
 using SeldaLin.Engine;
 using SeldaLin.Output;
-using SeldaLin.Platform;
-using SeldaLin.Shared;
 
 namespace SeldaLin.Dump;
 

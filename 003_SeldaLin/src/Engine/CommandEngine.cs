@@ -23,9 +23,10 @@ public static class CommandEngine
         ArgumentNullException.ThrowIfNull(transport);
         ArgumentNullException.ThrowIfNull(clock);
         ArgumentNullException.ThrowIfNull(spec);
-        // Elapsed is read after the whole exchange, pacing sleep included, so it covers the full
-        // command time.
-        return Exchange(transport, clock, spec, pacingGap) with { Elapsed = clock.Elapsed };
+        // Elapsed is measured from before the pacing sleep to after the whole exchange, so it
+        // covers this command alone, pacing included.
+        var started = clock.Elapsed;
+        return Exchange(transport, clock, spec, pacingGap) with { Elapsed = clock.Elapsed - started };
     }
 
     private static RawReply Exchange(IByteTransport transport, IClock clock, CmdSpec spec, TimeSpan pacingGap)
@@ -215,21 +216,22 @@ public static class CommandEngine
             var hex = (byte[])raw.Clone();
             // Swapping turns a reversed pair such as "3412" into "1234" before the nibbles are
             // decoded.
-            if (spec.ByteOrder == ByteOrder.Reverse && hex.Length >= 2)
+            if (spec.ByteOrder == ByteOrder.Reverse && hex.Length >= 4)
             {
-                for (var index = 0; index + 1 < hex.Length; index += 2)
+                for (var index = 0; index + 3 < hex.Length; index += 4)
                 {
-                    (hex[index], hex[index + 1]) = (hex[index + 1], hex[index]);
+                    (hex[index], hex[index + 1], hex[index + 2], hex[index + 3]) =
+                        (hex[index + 2], hex[index + 3], hex[index], hex[index + 1]);
                 }
             }
 
-            stored = Checksums.LittleEndianValue(Checksums.DecodeHexNibbles(hex), forceLittleEndian: false);
+            stored = Checksums.LittleEndianValue(Checksums.DecodeHexNibbles(hex), reverse: false);
         }
         else
         {
-            // The reverse order is the only case that forces a little-endian read of the stored
-            // checksum.
-            stored = Checksums.LittleEndianValue(raw, forceLittleEndian: spec.ByteOrder == ByteOrder.Reverse);
+            // The stored checksum is read little-endian; the reverse order swaps each byte pair
+            // first.
+            stored = Checksums.LittleEndianValue(raw, reverse: spec.ByteOrder == ByteOrder.Reverse);
         }
 
         // The checksum covers the header and records only; the prefix and the autocount enter only

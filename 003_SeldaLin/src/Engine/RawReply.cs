@@ -1,6 +1,3 @@
-using SeldaLin.Capture;
-using SeldaLin.Platform;
-
 namespace SeldaLin.Engine;
 
 /// <summary>Raw answer to one PRO: the bytes exactly as received, before any decoding.</summary>

@@ -2,6 +2,28 @@ using SeldaLin;
 
 namespace SeldaLin.Transport;
 
+/// <summary>A byte link to an instrument: serial port, USB HID, Bluetooth LE or a network socket.</summary>
+public interface IByteTransport : IDisposable
+{
+    /// <summary>Sends the bytes. An I/O failure throws <see cref="TransportException"/>.</summary>
+    void Write(ReadOnlySpan<byte> bytes);
+
+    /// <summary>
+    /// Fills the whole buffer, or throws <see cref="TransportTimeoutException"/> with the first
+    /// <see cref="TransportTimeoutException.Got"/> bytes already in it.
+    /// </summary>
+    void ReadExact(Span<byte> buffer);
+
+    /// <summary>Discards any input not yet read.</summary>
+    void ClearInput();
+
+    /// <summary>Changes the line speed; a link without one ignores it.</summary>
+    void SetBaud(int baud);
+
+    /// <summary>A human label for the link, such as "COM3 9600 8N1".</summary>
+    string Describe();
+}
+
 /// <summary>Time, for the protocol layer, and the one thing that can stop it.</summary>
 /// <remarks>
 /// Waits go through the clock, so that a recorded session need not sit out

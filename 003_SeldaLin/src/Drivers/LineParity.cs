@@ -1,0 +1,9 @@
+namespace SeldaLin.Drivers;
+
+/// <summary>UART parity.</summary>
+public enum LineParity
+{
+    None,
+    Even,
+    Odd,
+}
