@@ -23,6 +23,7 @@ public sealed record DecodedSession
     /// <summary>The CSV header; empty when the session has no table.</summary>
     public IReadOnlyList<string> Columns { get; init; } = [];
 
+    /// <summary>The CSV rows, one cell per column.</summary>
     public IReadOnlyList<IReadOnlyList<DecodedCell>> Rows { get; init; } = [];
 }
 
