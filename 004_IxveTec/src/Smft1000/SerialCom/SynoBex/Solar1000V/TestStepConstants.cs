@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using IxveTec.Smft1000.Models.MVVM_Models.SOLAR.Measurements;
-using IxveTec.Smft1000.UI.Communication.SOLAR.DownloadMeasurements.MeasurementGroup;
 
 namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V;
 
@@ -345,7 +344,7 @@ public class TestStepConstants
             double beta = Convert.ToDouble(vocTestStep.Parameters.Where(o => o.Name == PM_DefaultNameVOCTempCoefficient)
                 .FirstOrDefault().Value);
             double tcell = Convert.ToDouble(
-                vocTestStep.Subresults.Where(o => o.Name == SR_DefaultNameTemperature).FirstOrDefault().Value);
+                vocTestStep.Parameters.Where(o => o.Name == PM_DefaultNameTemperature).FirstOrDefault().Value);
             double numberOfPanelsInString =
                 Convert.ToDouble(vocTestStep.Parameters.Where(o => o.Name == PM_DefaultNameNumberOfModulesInString)
                     .FirstOrDefault().Value);
@@ -397,10 +396,10 @@ public class TestStepConstants
                 .Value);
             double beta = Convert.ToDouble(iscTestStep.Parameters
                 .Where(o => o.Name == PM_DefaultNameISCTempCoefficient).FirstOrDefault().Value);
-            double tcell = Convert.ToDouble(iscTestStep.Subresults.Where(o => o.Name == SR_DefaultNameTemperature)
+            double tcell = Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameTemperature)
                 .FirstOrDefault().Value);
             double irradiance = Convert.ToDouble(
-                iscTestStep.Subresults.Where(o => o.Name == SR_DefaultNameSolarIrradiance)
+                iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameSolarIrradiance)
                     .FirstOrDefault().Value);
             double numberOfStringsInParallel =
                 Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameNumberOfStringsInParallel)
@@ -425,7 +424,7 @@ public class TestStepConstants
             double impp = Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameImpp)
                 .FirstOrDefault().Value);
             double irradiance = Convert.ToDouble(
-                iscTestStep.Subresults.Where(o => o.Name == SR_DefaultNameSolarIrradiance)
+                iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameSolarIrradiance)
                     .FirstOrDefault().Value);
             double numberOfStringsInParallel =
                 Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameNumberOfStringsInParallel)
@@ -1259,22 +1258,27 @@ public class TestStepConstants
         }
     }
 
+    public static void CalcVisualTestResultStatus(TestResultModel visualTestResult)
+    {
+        CalcVisualTestResultStatus(visualTestResult, IecOverallIndex, SafetyOverallIndex);
+    }
+
     /// <summary>
     /// A FAIL in either overall outweighs a PASS in the other. When neither is FAIL or PASS, Passed
     /// stays NOTVALID and the result text is not touched.
     /// </summary>
-    public static void CalcVisualTestResultStatus(TestResultModel visualTestResult)
+    public static void CalcVisualTestResultStatus(TestResultModel visualTestResult, int iecOverallIndex, int safetyOverallIndex)
     {
         visualTestResult.Passed = SftEval.NOTVALID;
 
-        if (visualTestResult.Subresults[IecOverallIndex].Passed == SftEval.FAIL ||
-            visualTestResult.Subresults[SafetyOverallIndex].Passed == SftEval.FAIL)
+        if (visualTestResult.Subresults[iecOverallIndex].Passed == SftEval.FAIL ||
+            visualTestResult.Subresults[safetyOverallIndex].Passed == SftEval.FAIL)
         {
             visualTestResult.Passed = SftEval.FAIL;
             TestStepConstants.SetPassFailStringForTestResultEval(visualTestResult);
         }
-        else if (visualTestResult.Subresults[IecOverallIndex].Passed == SftEval.PASS ||
-                 visualTestResult.Subresults[SafetyOverallIndex].Passed == SftEval.PASS)
+        else if (visualTestResult.Subresults[iecOverallIndex].Passed == SftEval.PASS ||
+                 visualTestResult.Subresults[safetyOverallIndex].Passed == SftEval.PASS)
         {
             visualTestResult.Passed = SftEval.PASS;
             TestStepConstants.SetPassFailStringForTestResultEval(visualTestResult);

@@ -1,8 +1,6 @@
 using System;
-using TaurusCommProtocol;
 
 using NLog;
-using Solar1000V;
 
 namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 {
