@@ -1,33 +1,13 @@
-using System;
-
 namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 {
     /// <summary>
     /// The auto test subfunction byte: which of the eight stored sequences ran.
     /// </summary>
-    internal class SFT1000V_Data_AUTO_TEST_SUBF : IfType
+    internal class SFT1000V_Data_AUTO_TEST_SUBF : DecodeOnlyType
     {
         public enum Type { S01 = 0x80, S02, S03, S04, S05, S06, S07, S08 };
 
-        public bool checkMinMax(string input, string min, string max) => throw new NotImplementedException();
-
-        public bool checkStringPattern(string text) => throw new NotImplementedException();
-
-        public int getFieldLength() => throw new NotImplementedException();
-
-        public object getRealData(byte[] data) => throw new NotImplementedException();
-
-        public byte[] setFieldData(string strData) => throw new NotImplementedException();
-
-        public byte[] setFieldData(object data) => throw new NotImplementedException();
-
-        public byte[] setFieldType() => throw new NotImplementedException();
-
-        public byte[] setRealDataBytes(string strData) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data, int position, string min, string max)
+        public override string ToStringRealData(byte[] data, int position, string min, string max)
         {
             // Any other byte gives "NA". Only data[position] is read.
             string str = "NA";

@@ -8,30 +8,12 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
     /// sign in bit 30 and the valid flag in bit 31. Example: 0xA004_04E2 is mantissa 1250 with
     /// 2 decimals and prefix M, shown as "12.50 M"; a clear valid bit gives "---".
     /// </summary>
-    internal class SFT1000V_Data_FLOAT17_2X : IfType
+    internal class SFT1000V_Data_FLOAT17_2X : DecodeOnlyType
     {
         protected int mantissaBits = 17;
         protected int decimalBits = 2;
 
-        public bool checkMinMax(string input, string min, string max) => throw new NotImplementedException();
-
-        public bool checkStringPattern(string text) => throw new NotImplementedException();
-
-        public int getFieldLength() => throw new NotImplementedException();
-
-        public object getRealData(byte[] data) => throw new NotImplementedException();
-
-        public byte[] setFieldData(string strData) => throw new NotImplementedException();
-
-        public byte[] setFieldData(object data) => throw new NotImplementedException();
-
-        public byte[] setFieldType() => throw new NotImplementedException();
-
-        public byte[] setRealDataBytes(string strData) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data, int position, string min, string max)
+        public override string ToStringRealData(byte[] data, int position, string min, string max)
         {
             uint word = BitConverter.ToUInt32(data, position);
             if ((word & 0x80000000) == 0)

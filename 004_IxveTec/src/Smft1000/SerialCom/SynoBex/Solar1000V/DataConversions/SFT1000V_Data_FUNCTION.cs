@@ -1,12 +1,10 @@
-using System;
-
 namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 {
     /// <summary>
     /// The function byte of a record header, shown as the function name that starts the record's
     /// group mark (see getSubfuctionType in Solar1000VParse for the codes).
     /// </summary>
-    internal class SFT1000V_Data_FUNCTION : IfType
+    internal class SFT1000V_Data_FUNCTION : DecodeOnlyType
     {
         public enum Type
         {
@@ -14,25 +12,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             RinsI, RinsIContinuous, WetInsulation, IvCurve, Diode, Spd, AutoTest, VisualInspection
         };
 
-        public bool checkMinMax(string input, string min, string max) => throw new NotImplementedException();
-
-        public bool checkStringPattern(string text) => throw new NotImplementedException();
-
-        public int getFieldLength() => throw new NotImplementedException();
-
-        public object getRealData(byte[] data) => throw new NotImplementedException();
-
-        public byte[] setFieldData(string strData) => throw new NotImplementedException();
-
-        public byte[] setFieldData(object data) => throw new NotImplementedException();
-
-        public byte[] setFieldType() => throw new NotImplementedException();
-
-        public byte[] setRealDataBytes(string strData) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data, int position, string min, string max)
+        public override string ToStringRealData(byte[] data, int position, string min, string max)
         {
             // Any other byte gives "NA". Only data[position] is read.
             string str = "NA";

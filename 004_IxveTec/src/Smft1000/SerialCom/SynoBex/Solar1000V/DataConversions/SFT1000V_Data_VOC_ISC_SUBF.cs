@@ -1,34 +1,14 @@
-using System;
-
 namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 {
     /// <summary>
     /// The VOC/ISC subfunction byte: whether the open-circuit voltage was measured with the
     /// short-circuit current or with the operational current.
     /// </summary>
-    internal class SFT1000V_Data_VOC_ISC_SUBF : IfType
+    internal class SFT1000V_Data_VOC_ISC_SUBF : DecodeOnlyType
     {
         public enum Type { VocIsc = 0x80, VocIoper = 0x81 };
 
-        public bool checkMinMax(string input, string min, string max) => throw new NotImplementedException();
-
-        public bool checkStringPattern(string text) => throw new NotImplementedException();
-
-        public int getFieldLength() => throw new NotImplementedException();
-
-        public object getRealData(byte[] data) => throw new NotImplementedException();
-
-        public byte[] setFieldData(string strData) => throw new NotImplementedException();
-
-        public byte[] setFieldData(object data) => throw new NotImplementedException();
-
-        public byte[] setFieldType() => throw new NotImplementedException();
-
-        public byte[] setRealDataBytes(string strData) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data) => throw new NotImplementedException();
-
-        public string ToStringRealData(byte[] data, int position, string min, string max)
+        public override string ToStringRealData(byte[] data, int position, string min, string max)
         {
             // Any other byte gives "NA". Only data[position] is read.
             string str = "NA";
