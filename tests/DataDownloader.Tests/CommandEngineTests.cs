@@ -167,16 +167,26 @@ public sealed class CommandEngineTests
     }
 }
 
-/// <summary>A clock whose sleeps only move its time on; it starts well past zero.</summary>
+/// <summary>
+/// A clock whose sleeps only move its time on; it starts well past zero. A test sets
+/// CancelRequested to press Stop, after which sleeps throw as the real clock's do.
+/// </summary>
 internal sealed class StepClock : IClock
 {
     public TimeSpan Elapsed { get; private set; } = TimeSpan.FromSeconds(100);
 
-    public void Sleep(TimeSpan duration) => Elapsed += duration;
+    public void Sleep(TimeSpan duration)
+    {
+        ThrowIfCancelled();
+        Elapsed += duration;
+    }
 
-    public void ThrowIfCancelled() { }
+    public void ThrowIfCancelled()
+    {
+        if (CancelRequested) throw new OperationCanceledException();
+    }
 
-    public bool CancelRequested => false;
+    public bool CancelRequested { get; set; }
 }
 
 /// <summary>

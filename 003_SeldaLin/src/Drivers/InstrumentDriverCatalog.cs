@@ -1,0 +1,22 @@
+using SeldaLin.Drivers.SerialLogger;
+
+namespace SeldaLin.Drivers;
+
+/// <summary>
+/// Resolves the driver a device names by the <c>Driver</c> key in the device catalogue: the name
+/// of the driver class, matched without case.
+/// </summary>
+public static class InstrumentDriverCatalog
+{
+    private static readonly Dictionary<string, Func<IInstrumentDriver>> Factories =
+        new(StringComparer.OrdinalIgnoreCase)
+        {
+            [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
+        };
+
+    /// <summary>A fresh driver for <paramref name="name"/>, or null when no driver has that name.</summary>
+    public static IInstrumentDriver? Resolve(string? name) =>
+        !string.IsNullOrWhiteSpace(name) && Factories.TryGetValue(name, out var factory)
+            ? factory()
+            : null;
+}
