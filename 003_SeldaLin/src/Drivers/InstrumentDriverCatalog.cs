@@ -1,3 +1,5 @@
+using SeldaLin.Drivers.F709;
+using SeldaLin.Drivers.HvtTester;
 using SeldaLin.Drivers.SerialLogger;
 
 namespace SeldaLin.Drivers;
@@ -12,6 +14,8 @@ public static class InstrumentDriverCatalog
         new(StringComparer.OrdinalIgnoreCase)
         {
             [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
+            [nameof(F709Driver)] = () => new F709Driver(),
+            [nameof(HvtTesterDriver)] = () => new HvtTesterDriver(),
         };
 
     /// <summary>A fresh driver for <paramref name="name"/>, or null when no driver has that name.</summary>
