@@ -107,6 +107,32 @@ public sealed class BleByteTransport : IByteTransport
     }
 
     /// <summary>
+    /// Fills <paramref name="buffer"/> from the notifications, waiting at most the time the pacing allows for that
+    /// many bytes (<see cref="TransportTimeouts.Compute"/>), and otherwise throws
+    /// <see cref="TransportTimeoutException"/> with the bytes that did arrive already in the buffer.
+    /// </summary>
+    public void ReadExact(Span<byte> buffer)
+    {
+        var deadline = DateTime.UtcNow + TransportTimeouts.Compute(_pacing, buffer.Length);
+        var got = 0;
+
+        while (got < buffer.Length)
+        {
+            var remaining = deadline - DateTime.UtcNow;
+            var read = remaining <= TimeSpan.Zero
+                ? 0
+                : Read(buffer, got, buffer.Length - got, (int)Math.Ceiling(remaining.TotalMilliseconds));
+
+            if (read == 0)
+            {
+                throw new TransportTimeoutException(got, buffer.Length);
+            }
+
+            got += read;
+        }
+    }
+
+    /// <summary>
     /// Splits the payload into chunks of WriteChunkSize and sends them in order, throwing on the
     /// first chunk the meter rejects. Earlier chunks have already been sent by then.
     /// </summary>

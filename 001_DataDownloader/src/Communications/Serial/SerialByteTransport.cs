@@ -3,7 +3,7 @@ using System.IO.Ports;
 namespace DataDownloader.Communications.Serial;
 
 /// <summary>
-/// The pure-byte face of a serial session — <c>Write</c>, <c>ClearInput</c> and <c>SetBaud</c> over a
+/// The pure-byte face of a serial session — <c>Write</c>, <c>ReadExact</c>, <c>ClearInput</c> and <c>SetBaud</c> over a
 /// <see cref="SerialPort"/>. No terminators and no command framing: it is <b>synchronous</b>.
 /// </summary>
 public sealed class SerialByteTransport : SeldaLin.Transport.IByteTransport
@@ -53,6 +53,44 @@ public sealed class SerialByteTransport : SeldaLin.Transport.IByteTransport
         catch (Exception ex) when (ex is System.IO.IOException or InvalidOperationException or TimeoutException)
         {
             throw new SeldaLin.TransportException($"Failed to send to {_description}: {ex.Message}", ex);
+        }
+    }
+
+    /// <summary>
+    /// Fills <paramref name="buffer"/>, waiting at most the time the pacing allows for that many bytes
+    /// (<see cref="SeldaLin.Engine.TransportTimeouts.Compute"/>), and otherwise throws
+    /// <see cref="SeldaLin.TransportTimeoutException"/> with the bytes that did arrive already in the buffer.
+    /// </summary>
+    public void ReadExact(Span<byte> buffer)
+    {
+        var elapsed = System.Diagnostics.Stopwatch.StartNew();
+        var allowed = SeldaLin.Engine.TransportTimeouts.Compute(_pacing, buffer.Length);
+        var chunk = new byte[buffer.Length];
+        var got = 0;
+
+        while (got < buffer.Length)
+        {
+            var remaining = allowed - elapsed.Elapsed;
+            if (remaining <= TimeSpan.Zero)
+            {
+                throw new SeldaLin.TransportTimeoutException(got, buffer.Length);
+            }
+
+            try
+            {
+                _port.ReadTimeout = (int)Math.Ceiling(remaining.TotalMilliseconds);
+                var read = _port.Read(chunk, 0, buffer.Length - got);
+                chunk.AsSpan(0, read).CopyTo(buffer[got..]);
+                got += read;
+            }
+            catch (TimeoutException)
+            {
+                throw new SeldaLin.TransportTimeoutException(got, buffer.Length);
+            }
+            catch (Exception ex) when (ex is System.IO.IOException or InvalidOperationException)
+            {
+                throw new SeldaLin.TransportException($"Failed to read from {_description}: {ex.Message}", ex);
+            }
         }
     }
 

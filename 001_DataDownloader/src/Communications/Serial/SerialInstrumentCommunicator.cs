@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
 using DataDownloader.Communications.Interfaces;

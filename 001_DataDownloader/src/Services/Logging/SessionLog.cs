@@ -173,7 +173,7 @@ public sealed class SessionLog : IDisposable
 
             // Received bytes held so far are written first, unless this is more of them
             // without a note.
-            if (captured.Dir != CaptureDirection.Received || captured.Note is { Length: > 0 })
+            if (captured.Dir != CaptureDirection.Rx || captured.Note is { Length: > 0 })
             {
                 FlushReceived();
             }
@@ -186,7 +186,7 @@ public sealed class SessionLog : IDisposable
 
             switch (captured.Dir)
             {
-                case CaptureDirection.Drain:
+                case CaptureDirection.Clear:
                     WriteLocked(Offset(captured.TMs) + "  --   input buffer cleared");
                     break;
 
@@ -200,7 +200,7 @@ public sealed class SessionLog : IDisposable
                         break;
                     }
 
-                    if (captured.Dir == CaptureDirection.Received)
+                    if (captured.Dir == CaptureDirection.Rx)
                     {
                         // Held until something else is logged, so a reply that arrives
                         // in pieces is written as one block at its first piece's time.

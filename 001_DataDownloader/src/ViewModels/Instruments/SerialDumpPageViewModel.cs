@@ -598,7 +598,7 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
         // A cancelled folder dialog ends the download before any state changes. No steps are
         // cleared and no log is opened.
         var destinationFolder = DialogService.PickFolder("Select a folder to save downloaded data");
-        if (destinationFolder == null)
+        if (destinationFolder.Length == 0)
         {
             return;
         }
