@@ -186,7 +186,7 @@ public sealed class InstrumentPortDetector
     /// </summary>
     private static PortDetectionResult? Decline(IInstrumentDriver driver)
     {
-        if (driver.Ident.Transport == InstrumentTransportKind.Hid)
+        if (driver.Ident.Transport == InstrumentTransportKind.UsbHid)
         {
             return new PortDetectionResult
             {

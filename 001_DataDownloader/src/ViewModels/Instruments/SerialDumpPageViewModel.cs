@@ -720,7 +720,7 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
     /// settings, so a report shows which build produced it without anyone
     /// having to be asked.
     /// </summary>
-    private void WriteLogHeader(SessionLog log, SerialSettings settings)
+    private void WriteLogHeader(SessionLog? log, SerialSettings settings)
     {
         if (log == null)
         {
