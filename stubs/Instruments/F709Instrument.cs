@@ -55,26 +55,28 @@ public sealed class F709Instrument : SimulatedInstrument
             _frame.Clear();
             if (_command.Count >= 3 && _command.Count >= 3 + _command[1] + (_command[2] << 8))
             {
-                Answer((char)_command[0]);
+                Answer((char)_command[0], _command[1] == 2 ? _command[3] | (_command[4] << 8) : -1);
                 _command.Clear();
             }
         }
     }
 
-    private void Answer(char code)
+    /// <summary>Answers a command; <paramref name="index"/> is its one two-byte argument, or -1 when it has none.</summary>
+    private void Answer(char code, int index)
     {
         switch (code)
         {
-            case 'I':
+            case 'I' when index < 0:
                 Reply(Encoding.ASCII.GetBytes($"{Model},{Firmware},{Serial}"));
                 break;
-            case 'D' when DataLog.Count > 0:
-                Reply(DataLog.SelectMany(Encode).ToArray());
+            case 'D' when index >= 0 && index < DataLog.Count:
+                Reply(Encode(DataLog[index]));
                 break;
-            case 'C' when ConfigurationLog.Count > 0:
-                Reply(Encoding.ASCII.GetBytes(string.Concat(ConfigurationLog.Select(line => $"{line.Tag},{line.Name},{line.Value}\r"))));
+            case 'C' when index >= 0 && index < ConfigurationLog.Count:
+                var (tag, name, value) = ConfigurationLog[index];
+                Reply(Encoding.ASCII.GetBytes($"{tag},{name},{value}"));
                 break;
-            case 'M':
+            case 'M' when index < 0:
                 Reply([.. Time(Live.Time), .. Thousandths(Live.Milliamps), Live.Mode]);
                 break;
             default:

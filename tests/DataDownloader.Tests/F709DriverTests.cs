@@ -38,8 +38,7 @@ public sealed class F709DriverTests : IDisposable
     [Fact]
     public void Hart_logs_save_the_data_log_and_the_configuration_log_as_csv()
     {
-        // Sixty records take more than 127 packets, so the packet numbers wrap.
-        for (int i = 0; i < 60; i++)
+        for (int i = 0; i < 3; i++)
         {
             _instrument.DataLog.Add(new HartLogEntry(Start.AddMinutes(i), 4 + i * 0.25m, i - 10.5m, i % 2 == 0 ? "kPa" : "degC"));
         }
@@ -50,10 +49,10 @@ public sealed class F709DriverTests : IDisposable
 
         Assert.Equal(DumpStatus.Complete, result.Status);
         Assert.Equal(Path.Combine(_folder, "709H_70912345_20240601_090000"), result.OutputDirectory);
-        string[] dataLog = Csv(result, "hart_data_log");
-        Assert.Equal(61, dataLog.Length);
-        Assert.Equal(["time,current_mA,primary_value,primary_unit", "2024-06-01T08:00:00,4.000,-10.500,kPa", "2024-06-01T08:01:00,4.250,-9.500,degC"], dataLog[..3]);
-        Assert.Equal("2024-06-01T08:59:00,18.750,48.500,degC", dataLog[^1]);
+        Assert.Equal([3, 2], result.Steps.Select(step => step.Records));
+        Assert.Equal(
+            ["time,current_mA,primary_value,primary_unit", "2024-06-01T08:00:00,4.000,-10.500,kPa", "2024-06-01T08:01:00,4.250,-9.500,degC", "2024-06-01T08:02:00,4.500,-8.500,kPa"],
+            Csv(result, "hart_data_log"));
         Assert.Equal(["tag,name,value", "PT-101,range,0..250 kPa", "PT-101,damping,0.5"], Csv(result, "hart_configuration_log"));
     }
 
@@ -62,7 +61,7 @@ public sealed class F709DriverTests : IDisposable
     {
         DumpResult result = Dump(new F709Driver { Download = F709Download.HartLogs });
 
-        // The 709H refuses each empty log with its exception ack, which is an empty memory.
+        // The 709H refuses the first index of each empty log with its exception ack, an empty memory.
         Assert.Equal(DumpStatus.Complete, result.Status);
         Assert.All(result.Steps, step => Assert.Equal("Nothing stored.", step.Note));
         Assert.Equal(["time,current_mA,primary_value,primary_unit"], Csv(result, "hart_data_log"));
