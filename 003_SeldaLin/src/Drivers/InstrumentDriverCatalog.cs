@@ -1,3 +1,4 @@
+using SeldaLin.Drivers.Irr2;
 using SeldaLin.Drivers.SerialLogger;
 
 namespace SeldaLin.Drivers;
@@ -12,6 +13,7 @@ public static class InstrumentDriverCatalog
         new(StringComparer.OrdinalIgnoreCase)
         {
             [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
+            [nameof(Irr2Driver)] = () => new Irr2Driver(),
         };
 
     /// <summary>A fresh driver for <paramref name="name"/>, or null when no driver has that name.</summary>
