@@ -291,7 +291,7 @@ public class Irr2PageViewModel : SerialDumpPageViewModel
     /// <summary>
     /// A range that held nothing is reported as such rather than as a quietly empty export.
     /// </summary>
-    protected override Action? ReportSuccess(DumpResult result)
+    protected override Action ReportSuccess(DumpResult result)
     {
         // A read failure gives -1, which is not 0, so an unreadable file falls through to the
         // ordinary success report.
