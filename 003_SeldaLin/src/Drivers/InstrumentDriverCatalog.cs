@@ -1,5 +1,6 @@
 using SeldaLin.Drivers.F709;
 using SeldaLin.Drivers.HvtTester;
+using SeldaLin.Drivers.Irr2;
 using SeldaLin.Drivers.SerialLogger;
 
 namespace SeldaLin.Drivers;
@@ -16,6 +17,7 @@ public static class InstrumentDriverCatalog
             [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
             [nameof(F709Driver)] = () => new F709Driver(),
             [nameof(HvtTesterDriver)] = () => new HvtTesterDriver(),
+            [nameof(Irr2Driver)] = () => new Irr2Driver(),
         };
 
     /// <summary>A fresh driver for <paramref name="name"/>, or null when no driver has that name.</summary>
