@@ -266,13 +266,13 @@ namespace DataDownloader.ViewModels.Instruments
 
         private void Browse()
         {
-            string? path = DialogService.PickFile(
+            string path = DialogService.PickFile(
                 "Select a " + Device.Name + " measurement file",
                 _settings.FileFilter,
                 LocalMeasurementsFolder());
 
             // Cancelling the picker keeps the file chosen before.
-            if (path is not null)
+            if (path.Length > 0)
             {
                 ManualFilePath = path;
             }
@@ -280,8 +280,8 @@ namespace DataDownloader.ViewModels.Instruments
 
         private bool CanExport() => _converter is not null && !string.IsNullOrEmpty(SourceFilePath);
 
-        /// <summary>Asks where the converted data should go, and returns the file to write or null if cancelled.</summary>
-        private string? ChooseFile(string source)
+        /// <summary>Asks where the converted data should go, and returns the file to write or empty if cancelled.</summary>
+        private string ChooseFile(string source)
         {
             // The default save name keeps the source's name and swaps the extension, so "run1.dat"
             // with ".csv" becomes "run1.csv".
@@ -295,8 +295,8 @@ namespace DataDownloader.ViewModels.Instruments
         /// appending a number if that name is already taken.</summary>
         private string? ChooseFolder(string source)
         {
-            string? parent = DialogService.PickFolder("Choose a folder to save the exported data into");
-            if (parent is null)
+            string parent = DialogService.PickFolder("Choose a folder to save the exported data into");
+            if (parent.Length == 0)
             {
                 return null;
             }
@@ -342,14 +342,14 @@ namespace DataDownloader.ViewModels.Instruments
             }
 
             string? destination = WritesAFolder ? ChooseFolder(source) : ChooseFile(source);
-            if (destination is null)
+            if (string.IsNullOrEmpty(destination))
             {
                 return;
             }
 
             ReportStatus("Converting " + Path.GetFileName(source) + "...");
             using SessionLog? log = SessionLog.Open(Device.Name, null);
-            log?.Header(AppVersion.Display, Device.Name, ("Source", "file import — no instrument connection"), ("Converter", _settings.Converter ?? "none"), ("Input", source));
+            log?.Header(AppVersion.Display, Device.Name, [("Source", "file import — no instrument connection"), ("Converter", _settings.Converter ?? "none"), ("Input", source)]);
 
             try
             {
