@@ -1,3 +1,4 @@
+using SeldaLin.Drivers.F125B;
 using SeldaLin.Drivers.SerialLogger;
 
 namespace SeldaLin.Drivers;
@@ -12,6 +13,7 @@ public static class InstrumentDriverCatalog
         new(StringComparer.OrdinalIgnoreCase)
         {
             [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
+            [nameof(F125BDriver)] = () => new F125BDriver(),
         };
 
     /// <summary>A fresh driver for <paramref name="name"/>, or null when no driver has that name.</summary>

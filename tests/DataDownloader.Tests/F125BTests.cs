@@ -1,0 +1,168 @@
+using System.Text.Json;
+using DataDownloader.Communications.Network;
+using Instruments;
+using SeldaLin;
+using SeldaLin.Decode;
+using SeldaLin.Drivers;
+using SeldaLin.Drivers.F125B;
+using SeldaLin.Dump;
+using SeldaLin.Transport;
+
+namespace DataDownloader.Tests;
+
+/// <summary>
+/// The F125B's jobs against the simulated ScopeMeter on 127.0.0.1, as the F125B page joins them:
+/// its driver, InstrumentIdentifier and DumpRunner over 001's HttpByteTransport, the trigger, and
+/// the recordings over 001's FTP client.
+/// </summary>
+public sealed class F125BTests : IDisposable
+{
+    private static readonly ScopeScreen Shown = new(
+        Image: [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3],
+        Interval: 0.001m,
+        Traces: [new ScopeTrace("A", "V", [1.5m, -2.25m, 0m]), new ScopeTrace("B", "A", [0.1m, 0.2m])],
+        Setup: [("timebase", "1 ms/div"), ("A range", "5 V/div")],
+        Readings: [new ScopeReading("A", "V AC", 230.1m, "V"), new ScopeReading("B", "A DC", 1.25m, "A")]);
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("f125b-").FullName;
+    private readonly F125BInstrument _instrument = new("127.0.0.1") { Serial = "SN125", Firmware = "2.01", Screen = Shown };
+    private readonly StepClock _clock = new();
+
+    public void Dispose()
+    {
+        _instrument.Dispose();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    private IByteTransport Open(IInstrumentDriver driver) => HttpByteTransport.Open("127.0.0.1", _instrument.HttpPort, driver.Ident.Pacing);
+
+    /// <summary>Identifies the instrument, then downloads from it, as the page's download does.</summary>
+    private DumpResult Download(F125BDownload download, string stamp = "20240305_110000", Action<StepActivity>? onActivity = null)
+    {
+        var driver = new F125BDriver { Download = download };
+        using var capture = new CaptureTransport(Open(driver)) { NextNote = "ID (identify)" };
+        MeterId meter = InstrumentIdentifier.TryIdentify(driver, capture, _clock)!;
+        Assert.True(InstrumentIdentifier.ModelMatches(driver.Ident, meter));
+        return DumpRunner.Run(driver, meter, capture, _clock, new DumpSettings
+        {
+            OutputFolder = _folder, PortDescription = capture.Describe(), Timestamp = stamp, OnActivity = onActivity,
+        });
+    }
+
+    private static string[] Csv(DumpResult result, string kind) => File.ReadAllLines(Path.Combine(result.OutputDirectory, "csv", kind + ".csv"));
+
+    [Fact]
+    public void Snapshot_download_saves_the_screen_image_waveform_setup_and_readings()
+    {
+        Assert.IsType<F125BDriver>(InstrumentDriverCatalog.Resolve("f125bdriver"));
+        _instrument.Snapshot = Shown;
+
+        DumpResult result = Download(F125BDownload.Snapshot);
+
+        Assert.Equal(DumpStatus.Complete, result.Status);
+        Assert.Equal(Path.Combine(_folder, "SELMETRA_125B_SN125_20240305_110000"), result.OutputDirectory);
+        Assert.Equal(Shown.Image, File.ReadAllBytes(Path.Combine(result.OutputDirectory, "files", "screen.png")));
+        Assert.Equal(["time_s,A (V),B (A)", "0.000,1.5,0.1", "0.001,-2.25,0.2", "0.002,0,"], Csv(result, "waveform"));
+        Assert.Equal(["name,value", "timebase,1 ms/div", "A range,5 V/div"], Csv(result, "setup"));
+        Assert.Equal(["channel,function,value,unit", "A,V AC,230.1,V", "B,A DC,1.25,A"], Csv(result, "readings"));
+        using var metadata = JsonDocument.Parse(File.ReadAllText(Path.Combine(result.OutputDirectory, "metadata.json")));
+        Assert.Equal(("f125b", "SELMETRA 125B", "2.01"),
+            (metadata.RootElement.GetProperty("family").GetString(), metadata.RootElement.GetProperty("model").GetString(),
+             metadata.RootElement.GetProperty("firmware").GetString()));
+    }
+
+    [Fact]
+    public void Until_the_trigger_takes_a_snapshot_there_is_nothing_to_download_and_a_busy_instrument_refuses()
+    {
+        DumpResult before = Download(F125BDownload.Snapshot, "20240305_110000");
+        Assert.Equal(DumpStatus.Complete, before.Status);
+        Assert.All(before.Steps, step => Assert.Equal("Nothing stored.", step.Note));
+        Assert.Equal(["channel,function,value,unit"], Csv(before, "readings"));
+
+        var driver = new F125BDriver();
+        TriggerResult Take()
+        {
+            using var transport = Open(driver);
+            return F125BTrigger.Take(transport, _clock, driver.Ident.Pacing);
+        }
+
+        _instrument.Busy = true;
+        TriggerResult refused = Take();
+        Assert.False(refused.Accepted);
+        Assert.Null(refused.Timestamp);
+
+        _instrument.Busy = false;
+        DateTime asked = DateTime.Now;
+        TriggerResult result = Take();
+
+        // The instrument's clock says 2001; the snapshot is placed on this computer's clock.
+        Assert.True(result.Accepted);
+        Assert.Equal(2001, result.Timestamp!.Value.Year);
+        Assert.InRange(F125BDriver.SnapshotTaken(result.InstrumentClock, result.Timestamp.Value), asked.AddSeconds(-2), DateTime.Now.AddSeconds(1));
+        Assert.Equal(["channel,function,value,unit", "A,V AC,230.1,V", "B,A DC,1.25,A"], Csv(Download(F125BDownload.Snapshot, "20240305_120000"), "readings"));
+    }
+
+    [Fact]
+    public void Live_capture_records_both_channels_once_a_second_until_stopped()
+    {
+        _instrument.ChannelBOn = true;
+        var activity = new List<string>();
+
+        DumpResult result = Download(F125BDownload.LiveCapture, onActivity: step =>
+        {
+            activity.Add(step.ToString());
+            _clock.CancelRequested = step.Completed == 3;
+        });
+
+        // Stop ends a capture that runs until stopped, so the download is complete.
+        Assert.Equal(DumpStatus.Complete, result.Status);
+        Assert.Equal(["Live readings: 1", "Live readings: 2", "Live readings: 3"], activity);
+        Assert.Equal("Stopped by the operator.", result.Steps[0].Note);
+        Assert.Equal(TimeSpan.FromSeconds(102), _clock.Elapsed);
+        string[] rows = Csv(result, "live_readings");
+        Assert.Equal("time,channel,function,value,unit", rows[0]);
+        Assert.Equal(Enumerable.Repeat(new[] { "A,V AC,230.1,V", "B,A DC,1.25,A" }, 3).SelectMany(pair => pair), rows.Skip(1).Select(row => row[(row.IndexOf(',') + 1)..]));
+    }
+
+    [Fact]
+    public void Recordings_are_read_channel_by_channel_in_parts_and_one_that_does_not_decode_fails_alone()
+    {
+        _instrument.Store(new StoredRecording(3, "Motor start", Meter: false,
+            [new StoredChannel("A", "V", 0.5m, ["-1,1", "-2,2", "-3,3"], Parts: 2), new StoredChannel("B", "A", 0.5m, ["0,0.1"])]));
+        _instrument.Store(new StoredRecording(7, "Supply", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,230.1,229.5,231"])]));
+        _instrument.Store(new StoredRecording(9, "Broken", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,abc,1,2"])]));
+        var parts = new List<string>();
+
+        using var connection = ScopeMeterFtpClient.Connect("127.0.0.1", 5000, CancellationToken.None, _instrument.FtpPort);
+        IReadOnlyList<ScopeMeterMemorySlot> slots = ScopeMeterRecordings.ReadIndex(connection);
+        IReadOnlyList<DecodedSession> motor = ScopeMeterRecordings.ReadRecording(connection, slots[0],
+            channel => parts.Add(channel), (channel, part, count) => parts.Add($"{channel} {part}/{count}"));
+        DecodedSession supply = ScopeMeterRecordings.ReadRecording(connection, slots[1], _ => { }, (_, _, _) => { }).Single();
+
+        Assert.Equal([3, 7, 9], slots.Select(slot => slot.Slot));
+        Assert.Equal(4, ScopeMeterRecordings.ChannelsToRead(slots));
+        Assert.Equal(["A", "A 1/2", "A 2/2", "B", "B 1/1"], parts);
+        Assert.Equal(["03_Motor start_A", "03_Motor start_B"], motor.Select(session => session.Kind));
+        Assert.Equal([["0.0", "-1", "1"], ["0.5", "-2", "2"], ["1.0", "-3", "3"]], motor[0].Rows.Select(row => row.Select(cell => cell.Render())));
+        Assert.Equal(("3", "1"), (motor[0].Attributes["points"], motor[0].Attributes["points_per_row"]));
+        Assert.Equal(["2024-03-05T10:00:00", "230.1", "229.5", "231"], supply.Rows.Single().Select(cell => cell.Render()));
+        Assert.Contains("abc", Assert.ThrowsAny<ProtoException>(() => ScopeMeterRecordings.ReadRecording(connection, slots[2], _ => { }, (_, _, _) => { })).Message);
+        Assert.Equal(["yes", "yes", "no"], ScopeMeterRecordings.Index(slots, [9]).Rows.Select(row => row[4].Render()));
+    }
+
+    [Fact]
+    public async Task The_locator_finds_the_instrument_only_where_it_answers()
+    {
+        using var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        int nowhere = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var locator = new ScopeMeterLocator();
+
+        ScopeMeterLocation found = await locator.FindAsync(new NetworkEndpoint("127.0.0.1", _instrument.HttpPort), "ScopeMeter", _ => { }, CancellationToken.None);
+        ScopeMeterLocation missing = await locator.FindAsync(new NetworkEndpoint("127.0.0.1", nowhere), "ScopeMeter", _ => { }, CancellationToken.None);
+
+        Assert.Equal(("127.0.0.1", true), (found.Host, found.Found));
+        Assert.Equal((null, false), (missing.Host, missing.Found));
+    }
+}
