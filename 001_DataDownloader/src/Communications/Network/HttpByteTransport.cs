@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using SeldaLin;
@@ -8,9 +7,9 @@ using SeldaLin.Transport;
 namespace DataDownloader.Communications.Network;
 
 /// <summary>
-/// A WiFi instrument's HTTP port as a byte pipe. HTTP/1.0 closes the connection after each reply,
-/// so every request goes out on a connection of its own, and the end of a connection ends what can
-/// be read.
+/// A WiFi instrument's HTTP server as a byte pipe: <c>HttpLink</c> writes each request over it and reads the reply.
+/// Each request goes out on a connection of its own, as HTTP/1.0 closes one after every reply: clearing the input
+/// closes the connection, and the next write opens a new one.
 /// </summary>
 public sealed class HttpByteTransport : IByteTransport
 {
@@ -18,8 +17,6 @@ public sealed class HttpByteTransport : IByteTransport
     private readonly int _port;
     private readonly Pacing _pacing;
     private TcpClient? _client;
-    private NetworkStream? _stream;
-    private bool _requested;
 
     private HttpByteTransport(string host, int port, Pacing pacing)
     {
@@ -28,56 +25,60 @@ public sealed class HttpByteTransport : IByteTransport
         _pacing = pacing;
     }
 
-    /// <summary>Connects at once, so an instrument that is not there is known before the first request.</summary>
-    /// <exception cref="TransportException">Nothing answered at the address.</exception>
+    /// <summary>A transport to <paramref name="host"/>:<paramref name="port"/>; it connects on the first write.</summary>
     public static IByteTransport Open(string host, int port, Pacing pacing)
     {
-        ArgumentException.ThrowIfNullOrEmpty(host);
-        var transport = new HttpByteTransport(host, port, pacing);
-        transport.Connect();
-        return transport;
+        ArgumentException.ThrowIfNullOrWhiteSpace(host);
+        return new HttpByteTransport(host, port, pacing);
     }
 
     public void Write(ReadOnlySpan<byte> bytes)
     {
-        if (_stream is null || _requested)
-        {
-            Connect();
-        }
-
         try
         {
-            _stream!.Write(bytes);
-            _requested = true;
+            if (_client is null)
+            {
+                _client = new TcpClient { NoDelay = true };
+                if (!_client.ConnectAsync(_host, _port).Wait(TransportTimeouts.Compute(_pacing, 0)))
+                {
+                    throw new TimeoutException("the instrument did not answer");
+                }
+            }
+
+            _client.GetStream().Write(bytes);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or SocketException or TimeoutException or AggregateException)
         {
-            throw new TransportException($"Failed to send to {Describe()}: {ex.Message}", ex);
+            Close();
+            throw new TransportException($"Could not reach {Describe()}: {(ex as AggregateException)?.InnerException?.Message ?? ex.Message}", ex);
         }
     }
 
     /// <summary>
-    /// Waits at most the read constant plus the per-byte allowance for the whole buffer. A
-    /// connection the instrument closed reads as a timeout with the bytes that came.
+    /// Fills <paramref name="buffer"/>, waiting at most the time the pacing allows for that many bytes; when that
+    /// passes, or the instrument closes the connection first, throws <see cref="TransportTimeoutException"/> with the
+    /// bytes that did arrive already in the buffer.
     /// </summary>
     public void ReadExact(Span<byte> buffer)
     {
-        var allowed = _pacing.ReadTimeoutConstant + _pacing.PerByteTimeout * buffer.Length;
-        var elapsed = Stopwatch.StartNew();
-        int got = 0;
+        var stream = _client?.GetStream() ?? throw new TransportTimeoutException(0, buffer.Length);
+        var elapsed = System.Diagnostics.Stopwatch.StartNew();
+        var allowed = TransportTimeouts.Compute(_pacing, buffer.Length);
+        var got = 0;
+
         while (got < buffer.Length)
         {
             var remaining = allowed - elapsed.Elapsed;
-            if (_stream is null || remaining <= TimeSpan.Zero)
-            {
-                throw new TransportTimeoutException(got, buffer.Length);
-            }
-
-            int read;
             try
             {
-                _client!.ReceiveTimeout = (int)Math.Ceiling(remaining.TotalMilliseconds);
-                read = _stream.Read(buffer[got..]);
+                stream.ReadTimeout = Math.Max((int)Math.Ceiling(remaining.TotalMilliseconds), 1);
+                var read = remaining > TimeSpan.Zero ? stream.Read(buffer[got..]) : 0;
+                if (read == 0)
+                {
+                    throw new TransportTimeoutException(got, buffer.Length);
+                }
+
+                got += read;
             }
             catch (IOException ex) when (ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut })
             {
@@ -85,61 +86,27 @@ public sealed class HttpByteTransport : IByteTransport
             }
             catch (IOException ex)
             {
+                Close();
                 throw new TransportException($"Failed to read from {Describe()}: {ex.Message}", ex);
             }
-
-            if (read == 0)
-            {
-                throw new TransportTimeoutException(got, buffer.Length);
-            }
-
-            got += read;
         }
     }
 
-    /// <summary>A connection that has carried a request is finished with; the next request opens another.</summary>
-    public void ClearInput()
-    {
-        if (_requested)
-        {
-            Close();
-        }
-    }
+    /// <summary>Drops the connection and whatever it still held; the next write opens a new one.</summary>
+    public void ClearInput() => Close();
 
-    /// <summary>A network link has no line speed.</summary>
+    /// <summary>A network link has no line speed, so this has nothing to set.</summary>
     public void SetBaud(int baud)
     {
     }
 
-    public string Describe() => $"{_host}:{_port} (WiFi)";
+    public string Describe() => $"{_host}:{_port}";
 
     public void Dispose() => Close();
 
-    private void Connect()
-    {
-        Close();
-        var client = new TcpClient();
-        try
-        {
-            using var timeout = new CancellationTokenSource(_pacing.ReadTimeoutConstant);
-            client.ConnectAsync(_host, _port, timeout.Token).AsTask().GetAwaiter().GetResult();
-        }
-        catch (Exception ex) when (ex is SocketException or OperationCanceledException)
-        {
-            client.Dispose();
-            throw new TransportException($"Could not connect to {Describe()}: {ex.Message}", ex);
-        }
-
-        _client = client;
-        _stream = client.GetStream();
-    }
-
     private void Close()
     {
-        _stream?.Dispose();
         _client?.Dispose();
-        _stream = null;
         _client = null;
-        _requested = false;
     }
 }
