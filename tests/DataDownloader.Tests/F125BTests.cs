@@ -1,8 +1,8 @@
 using System.Text.Json;
 using DataDownloader.Communications.Network;
+using DataDownloader.Services;
 using Instruments;
 using SeldaLin;
-using SeldaLin.Decode;
 using SeldaLin.Drivers;
 using SeldaLin.Drivers.F125B;
 using SeldaLin.Dump;
@@ -13,7 +13,7 @@ namespace DataDownloader.Tests;
 /// <summary>
 /// The F125B's jobs against the simulated ScopeMeter on 127.0.0.1, as the F125B page joins them:
 /// its driver, InstrumentIdentifier and DumpRunner over 001's HttpByteTransport, the trigger, and
-/// the recordings over 001's FTP client.
+/// ScopeMeterRecordingDownload reading the recordings over 001's FTP client.
 /// </summary>
 public sealed class F125BTests : IDisposable
 {
@@ -124,30 +124,48 @@ public sealed class F125BTests : IDisposable
         Assert.Equal(Enumerable.Repeat(new[] { "A,V AC,230.1,V", "B,A DC,1.25,A" }, 3).SelectMany(pair => pair), rows.Skip(1).Select(row => row[(row.IndexOf(',') + 1)..]));
     }
 
+    /// <summary>The recordings download as the page runs it: the instrument answers where it does on its network, HTTP on 80 and FTP on 21.</summary>
     [Fact]
-    public void Recordings_are_read_channel_by_channel_in_parts_and_one_that_does_not_decode_fails_alone()
+    public void Every_recording_is_downloaded_with_a_channel_in_parts_and_one_that_does_not_decode_noted()
     {
-        _instrument.Store(new StoredRecording(3, "Motor start", Meter: false,
+        using var instrument = new F125BInstrument("127.0.0.1", httpPort: 80, ftpPort: 21) { Serial = "SN125", Screen = Shown };
+        instrument.Store(new StoredRecording(3, "Motor start", Meter: false,
             [new StoredChannel("A", "V", 0.5m, ["-1,1", "-2,2", "-3,3"], Parts: 2), new StoredChannel("B", "A", 0.5m, ["0,0.1"])]));
-        _instrument.Store(new StoredRecording(7, "Supply", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,230.1,229.5,231"])]));
-        _instrument.Store(new StoredRecording(9, "Broken", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,abc,1,2"])]));
-        var parts = new List<string>();
+        instrument.Store(new StoredRecording(7, "Supply", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,230.1,229.5,231"])]));
+        instrument.Store(new StoredRecording(9, "Broken", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,abc,1,2"])]));
+        var progress = new List<string>();
 
-        using var connection = ScopeMeterFtpClient.Connect("127.0.0.1", 5000, CancellationToken.None, _instrument.FtpPort);
-        IReadOnlyList<ScopeMeterMemorySlot> slots = ScopeMeterRecordings.ReadIndex(connection);
-        IReadOnlyList<DecodedSession> motor = ScopeMeterRecordings.ReadRecording(connection, slots[0],
-            channel => parts.Add(channel), (channel, part, count) => parts.Add($"{channel} {part}/{count}"));
-        DecodedSession supply = ScopeMeterRecordings.ReadRecording(connection, slots[1], _ => { }, (_, _, _) => { }).Single();
+        RecordingDownloadResult result = ScopeMeterRecordingDownload.Run(
+            "127.0.0.1", _folder, "F125B", null, CancellationToken.None, (done, total, message) => progress.Add($"{done}/{total} {message}"));
 
-        Assert.Equal([3, 7, 9], slots.Select(slot => slot.Slot));
-        Assert.Equal(4, ScopeMeterRecordings.ChannelsToRead(slots));
-        Assert.Equal(["A", "A 1/2", "A 2/2", "B", "B 1/1"], parts);
-        Assert.Equal(["03_Motor start_A", "03_Motor start_B"], motor.Select(session => session.Kind));
-        Assert.Equal([["0.0", "-1", "1"], ["0.5", "-2", "2"], ["1.0", "-3", "3"]], motor[0].Rows.Select(row => row.Select(cell => cell.Render())));
-        Assert.Equal(("3", "1"), (motor[0].Attributes["points"], motor[0].Attributes["points_per_row"]));
-        Assert.Equal(["2024-03-05T10:00:00", "230.1", "229.5", "231"], supply.Rows.Single().Select(cell => cell.Render()));
-        Assert.Contains("abc", Assert.ThrowsAny<ProtoException>(() => ScopeMeterRecordings.ReadRecording(connection, slots[2], _ => { }, (_, _, _) => { })).Message);
-        Assert.Equal(["yes", "yes", "no"], ScopeMeterRecordings.Index(slots, [9]).Rows.Select(row => row[4].Render()));
+        Assert.Equal("Downloaded 2 of the 3 recordings on the instrument (1 could not be read: 9 Broken).", result.Summary);
+        Assert.Contains("Could not read 9 Broken - Malformed reply: \"abc\"", result.Detail);
+        Assert.StartsWith(Path.Combine(_folder, "SELMETRA_125B_SN125_"), result.OutputDirectory);
+        Assert.Equal(
+            ["1/4 Read Motor start channel A (1 of 4).", "1/4 Reading Motor start channel A, part 1 of 2...",
+             "1/4 Reading Motor start channel A, part 2 of 2...", "2/4 Read Motor start channel B (2 of 4)."],
+            progress.Where(line => line.Contains("Motor start channel")));
+        string csv = Path.Combine(result.OutputDirectory, "csv");
+        Assert.Equal(["slot,name,kind,channels,downloaded", "3,Motor start,scope,A B,yes", "7,Supply,meter,A,yes", "9,Broken,meter,A,no"],
+            File.ReadAllLines(Path.Combine(csv, "memory_index.csv")));
+        Assert.Equal(["time_s,min,max", "0.0,-1,1", "0.5,-2,2", "1.0,-3,3"], File.ReadAllLines(Path.Combine(csv, "03_Motor_start_A.csv")));
+        Assert.Equal(["time,reading,min,max", "2024-03-05T10:00:00,230.1,229.5,231"], File.ReadAllLines(Path.Combine(csv, "07_Supply_A.csv")));
+        using var attributes = JsonDocument.Parse(File.ReadAllText(Path.Combine(csv, "03_Motor_start_A.attributes.json")));
+        Assert.Equal(("3", "1", "V"), (attributes.RootElement.GetProperty("points").GetString(),
+            attributes.RootElement.GetProperty("points_per_row").GetString(), attributes.RootElement.GetProperty("unit").GetString()));
+        using var metadata = JsonDocument.Parse(File.ReadAllText(Path.Combine(result.OutputDirectory, "metadata.json")));
+        Assert.Equal([true, true, false], metadata.RootElement.GetProperty("steps").EnumerateArray().Select(step => step.GetProperty("decode_ok").GetBoolean()));
+    }
+
+    [Fact]
+    public void An_instrument_with_nothing_stored_is_told_and_nothing_is_written()
+    {
+        using var instrument = new F125BInstrument("127.0.0.1", httpPort: 80, ftpPort: 21) { Screen = Shown };
+
+        var error = Assert.Throws<ProtoException>(() => ScopeMeterRecordingDownload.Run("127.0.0.1", _folder, "F125B", null, CancellationToken.None));
+
+        Assert.Contains("The F125B has nothing stored in its memory locations.", error.Message);
+        Assert.Empty(Directory.GetFileSystemEntries(_folder));
     }
 
     [Fact]

@@ -125,4 +125,9 @@ internal sealed class RecordingDialogService : IDialogService
         Shown.Add([nameof(Confirm), message, title]);
         return Confirms;
     }
+
+    /// <summary>The network address every address picker answers; null is a cancel.</summary>
+    public NetworkEndpoint? Address { get; set; }
+
+    public NetworkEndpoint? PickNetworkAddress() => Address;
 }

@@ -1,3 +1,5 @@
+using SeldaLin.Drivers;
+
 namespace DataDownloader.Services;
 
 // Dialogs belong to the Views layer, not the ViewModels. The view's code-behind implements this,
@@ -31,4 +33,9 @@ public interface IDialogService
 
     // Returns true when the user accepts.
     bool Confirm(string message, string title);
+
+    /// <summary>
+    /// Asks for a WiFi instrument's network address; null means the user cancelled.
+    /// </summary>
+    NetworkEndpoint? PickNetworkAddress();
 }

@@ -162,7 +162,7 @@ public static class ScopeMeterRecordingDownload
         // so the two always agree.
         string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
         DumpOutputWriter writer = DumpOutputWriter.Create(destinationFolder, instrument, stamp);
-        writer.WriteSessions(decodedFiles, rawBytes: false);
+        writer.WriteSessions(decodedFiles, replace: false);
         writer.WriteMetadata(new DumpMetadata
         {
             ToolVersion = AppVersion.Display,
@@ -192,7 +192,7 @@ public static class ScopeMeterRecordingDownload
         var fallback = MeterId.ForModel("SELMETRA 12XB");
         try
         {
-            using IByteTransport port = HttpByteTransport.Open(host, driver.Ident.Network!.Value.Port, driver.Ident.Pacing);
+            using IByteTransport port = HttpByteTransport.Open(host, driver.Ident.Network!.Port, driver.Ident.Pacing);
             IClock clock = new RealClock(token);
             var id = InstrumentIdentifier.TryIdentify(driver, port, clock);
             if (id == null)

@@ -245,15 +245,15 @@ namespace DataDownloader.ViewModels.Instruments
             // Spaces become underscores so the device name can sit in folder names.
             string fileSafeName = Device.Name.Replace(' ', '_');
             string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
-            // May be null, so every use below goes through ?.
-            SessionLog? log = SessionLog.Open(Device.Name, FilenameSuffix.TryRead());
+            // May be null, so every use below goes through ?. It goes to the application's log folder.
+            SessionLog? log = SessionLog.Open(Device.Name, null);
 
             try
             {
                 // The recordings are only fetched over the network. On a serial link, or when the
                 // address picker is cancelled, endpoint stays null and the method returns quietly,
                 // and finally still resets the page.
-                NetworkEndpoint? endpoint = driver.Ident.Transport == TransportKind.Network
+                NetworkEndpoint? endpoint = driver.Ident.Transport == InstrumentTransportKind.WiFiHttp
                     ? DialogService.PickNetworkAddress()
                     : null;
                 if (endpoint is null)
@@ -262,7 +262,7 @@ namespace DataDownloader.ViewModels.Instruments
                 }
 
                 string destination = DownloadDestination(driver, fileSafeName, timestamp);
-                log?.Header(AppVersion.Display, Device.Name, ("Address", endpoint.Address), ("Folder", destination));
+                log?.Header(AppVersion.Display, Device.Name, [("Address", endpoint.Address), ("Folder", destination)]);
 
                 // ScopeMeterRecordingDownload.Run blocks, so it runs on a worker thread. Its
                 // progress callbacks come from that thread.

@@ -890,6 +890,15 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
     }
 
     /// <summary>
+    /// Where a download that asks for no folder is saved: a folder of its own, named for the device
+    /// and the time, under the driver's folder in the user's documents.
+    /// </summary>
+    protected static string DownloadDestination(IInstrumentDriver driver, string fileSafeName, string timestamp) =>
+        Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            "Selmetra", "Data Downloader", driver.Key, fileSafeName + "_" + timestamp);
+
+    /// <summary>
     /// Opens the byte transport a driver's protocol rides on — a serial port, a
     /// USB device, a Bluetooth one or a network address — the driver naming
     /// which by what it declares, and its pacing carried onto it too.
