@@ -1,4 +1,6 @@
 using SeldaLin.Drivers.F125B;
+using SeldaLin.Drivers.F709;
+using SeldaLin.Drivers.HvtTester;
 using SeldaLin.Drivers.SerialLogger;
 
 namespace SeldaLin.Drivers;
@@ -14,6 +16,8 @@ public static class InstrumentDriverCatalog
         {
             [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
             [nameof(F125BDriver)] = () => new F125BDriver(),
+            [nameof(F709Driver)] = () => new F709Driver(),
+            [nameof(HvtTesterDriver)] = () => new HvtTesterDriver(),
         };
 
     /// <summary>A fresh driver for <paramref name="name"/>, or null when no driver has that name.</summary>
