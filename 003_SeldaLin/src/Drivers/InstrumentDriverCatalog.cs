@@ -1,3 +1,4 @@
+using SeldaLin.Drivers.F125B;
 using SeldaLin.Drivers.F709;
 using SeldaLin.Drivers.HvtTester;
 using SeldaLin.Drivers.Irr2;
@@ -15,6 +16,7 @@ public static class InstrumentDriverCatalog
         new(StringComparer.OrdinalIgnoreCase)
         {
             [nameof(SerialLoggerDriver)] = () => new SerialLoggerDriver(),
+            [nameof(F125BDriver)] = () => new F125BDriver(),
             [nameof(F709Driver)] = () => new F709Driver(),
             [nameof(HvtTesterDriver)] = () => new HvtTesterDriver(),
             [nameof(Irr2Driver)] = () => new Irr2Driver(),
