@@ -38,7 +38,8 @@ namespace DataDownloader.ViewModels
 
             // Loading does not throw. A failure comes back through the out parameter alongside
             // whatever devices were loaded, possibly none, and is then shown in the main status.
-            foreach (var device in DeviceRepository.LoadDevices(out var deviceLoadError))
+            var devices = DeviceRepository.LoadDevices(out var deviceLoadError);
+            foreach (var device in devices)
             {
                 Devices.Add(device);
             }
