@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using SeldaLin.Primitives;
 
 namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
 {
@@ -60,12 +61,6 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
             return Encoding.ASCII.GetString(m_bytes, m_bytes.Length - 3, 2) == Convert.ToHexString([Sum(body)]);
         }
 
-        private static byte Sum(byte[] body)
-        {
-            int sum = 0;
-            foreach (byte b in body)
-                sum += b;
-            return (byte)sum;
-        }
+        private static byte Sum(byte[] body) => (byte)Checksums.Additive(0, body);
     }
 }
