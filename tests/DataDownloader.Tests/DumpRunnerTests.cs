@@ -60,7 +60,8 @@ public sealed class DumpRunnerTests : IDisposable
         });
     }
 
-    private static string[] Csv(DumpResult result, string kind)
+    /// <summary>The lines of a download's <c>csv/&lt;kind&gt;.csv</c>.</summary>
+    internal static string[] Csv(DumpResult result, string kind)
         => File.ReadAllLines(Path.Combine(result.OutputDirectory, "csv", kind + ".csv"));
 
     private static string Row(LoggerReading reading)

@@ -7,6 +7,7 @@ using SeldaLin.Drivers;
 using SeldaLin.Drivers.F125B;
 using SeldaLin.Dump;
 using SeldaLin.Transport;
+using static DataDownloader.Tests.DumpRunnerTests;
 
 namespace DataDownloader.Tests;
 
@@ -48,8 +49,6 @@ public sealed class F125BTests : IDisposable
             OutputFolder = _folder, PortDescription = capture.Describe(), Timestamp = stamp, OnActivity = onActivity,
         });
     }
-
-    private static string[] Csv(DumpResult result, string kind) => File.ReadAllLines(Path.Combine(result.OutputDirectory, "csv", kind + ".csv"));
 
     [Fact]
     public void Snapshot_download_saves_the_screen_image_waveform_setup_and_readings()

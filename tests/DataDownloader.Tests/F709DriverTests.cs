@@ -4,6 +4,7 @@ using SeldaLin.Drivers;
 using SeldaLin.Drivers.F709;
 using SeldaLin.Dump;
 using SeldaLin.Transport;
+using static DataDownloader.Tests.DumpRunnerTests;
 
 namespace DataDownloader.Tests;
 
@@ -31,9 +32,6 @@ public sealed class F709DriverTests : IDisposable
             OutputFolder = _folder, PortDescription = capture.Describe(), Timestamp = "20240601_090000", OnActivity = onActivity,
         });
     }
-
-    private static string[] Csv(DumpResult result, string kind)
-        => File.ReadAllLines(Path.Combine(result.OutputDirectory, "csv", kind + ".csv"));
 
     [Fact]
     public void Hart_logs_save_the_data_log_and_the_configuration_log_as_csv()

@@ -3,6 +3,7 @@ using SeldaLin;
 using SeldaLin.Drivers;
 using SeldaLin.Dump;
 using SeldaLin.Transport;
+using static DataDownloader.Tests.DumpRunnerTests;
 
 namespace DataDownloader.Tests;
 
@@ -37,9 +38,6 @@ public sealed class HvtTesterDriverTests : IDisposable
         });
     }
 
-    private static string[] Csv(DumpResult result)
-        => File.ReadAllLines(Path.Combine(result.OutputDirectory, "csv", "results.csv"));
-
     [Fact]
     public void The_result_stream_sent_on_the_send_key_is_saved_as_csv_without_a_write()
     {
@@ -52,7 +50,7 @@ public sealed class HvtTesterDriverTests : IDisposable
         Assert.True(result.Steps[0].ChecksumVerified);
         Assert.Equal(
             ["number,date,time,voltage,reading,verdict", "0001,2024-06-01,08:00:00,1500 V,0.42 mA,PASS", "0002,2024-06-01,08:05:00,3000 V,5.10 mA,FAIL"],
-            Csv(result));
+            Csv(result, "results"));
         Assert.DoesNotContain(_capture!.Events, e => e.Dir == CaptureDirection.Tx);
     }
 
@@ -65,7 +63,7 @@ public sealed class HvtTesterDriverTests : IDisposable
         DumpResult result = Dump();
 
         Assert.False(result.Steps[0].ChecksumVerified);
-        Assert.Equal("0002,2024-06-01,08:05:00,3000 V,5.10 nA,FAIL", Csv(result)[^1]);
+        Assert.Equal("0002,2024-06-01,08:05:00,3000 V,5.10 nA,FAIL", Csv(result, "results")[^1]);
     }
 
     [Fact]

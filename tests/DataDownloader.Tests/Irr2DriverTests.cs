@@ -4,6 +4,7 @@ using SeldaLin.Drivers;
 using SeldaLin.Drivers.Irr2;
 using SeldaLin.Dump;
 using SeldaLin.Transport;
+using static DataDownloader.Tests.DumpRunnerTests;
 
 namespace DataDownloader.Tests;
 
@@ -54,9 +55,6 @@ public sealed class Irr2DriverTests : IDisposable
     /// <summary>The driver as the Irr2 page builds it once both ends of the range are chosen.</summary>
     private static Irr2Driver Logged(DateTime from, DateTime to)
         => new() { Download = Irr2Download.LoggedData, From = from, To = to, Lookback = to - from };
-
-    private static string[] Csv(DumpResult result, string kind)
-        => File.ReadAllLines(Path.Combine(result.OutputDirectory, "csv", kind + ".csv"));
 
     private static string Row(Irr2Reading reading) => string.Create(CultureInfo.InvariantCulture,
         $"{reading.Time:yyyy-MM-ddTHH:mm:ss},{reading.Irradiance},{reading.Temperature}");
