@@ -1,6 +1,10 @@
 using System.Text.Json;
 using DataDownloader.Communications.Network;
+using DataDownloader.Models;
 using DataDownloader.Services;
+using DataDownloader.Services.Logging;
+using DataDownloader.Utilities;
+using DataDownloader.ViewModels.Instruments;
 using Instruments;
 using SeldaLin;
 using SeldaLin.Drivers;
@@ -14,8 +18,9 @@ namespace DataDownloader.Tests;
 /// <summary>
 /// The F125B's jobs against the simulated ScopeMeter on 127.0.0.1, as the F125B page joins them:
 /// its driver, InstrumentIdentifier and DumpRunner over 001's HttpByteTransport, the trigger, and
-/// ScopeMeterRecordingDownload reading the recordings over 001's FTP client.
+/// ScopeMeterRecordingDownload reading the recordings over 001's FTP client, and the page's own recordings command.
 /// </summary>
+[Collection(nameof(SessionLog))]
 public sealed class F125BTests : IDisposable
 {
     private static readonly ScopeScreen Shown = new(
@@ -154,6 +159,39 @@ public sealed class F125BTests : IDisposable
             attributes.RootElement.GetProperty("points_per_row").GetString(), attributes.RootElement.GetProperty("unit").GetString()));
         using var metadata = JsonDocument.Parse(File.ReadAllText(Path.Combine(result.OutputDirectory, "metadata.json")));
         Assert.Equal([true, true, false], metadata.RootElement.GetProperty("steps").EnumerateArray().Select(step => step.GetProperty("decode_ok").GetBoolean()));
+    }
+
+    /// <summary>The catalogue's ScopeMeter page runs the recordings download with its progress row and Stop shown.</summary>
+    [Fact]
+    public async Task The_page_shows_its_progress_while_the_recordings_come_down_into_one_folder_named_for_the_device()
+    {
+        SessionLog.IsEnabled = StartupOptions.None.Diagnostics;
+        using var instrument = new F125BInstrument("127.0.0.1", httpPort: 80, ftpPort: 21) { Serial = "SN125", Screen = Shown };
+        instrument.Store(new StoredRecording(7, "Supply", Meter: true, [new StoredChannel("A", "V", 60m, ["2024-03-05T10:00:00,230.1,229.5,231"])]));
+        Device device = DeviceRepository.LoadDevices(out _).Single(entry => entry.Page == "F125B");
+        var dialogs = new RecordingDialogService { Address = new NetworkEndpoint("127.0.0.1", 80) };
+        var page = (F125BPageViewModel)InstrumentPageFactory.Create(device, dialogs, _ => { }, [device]);
+        var progress = new List<(bool Shown, bool Stoppable, string Count)>();
+        page.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(page.ProgressCount) && page.ProgressCount.Length > 0)
+            {
+                progress.Add((page.ShowProgress, page.CanCancelDownload && page.CancelCommand.CanExecute(null), page.ProgressCount));
+            }
+        };
+
+        await page.DownloadRecordingsCommand.ExecuteAsync();
+
+        var shown = Assert.Single(dialogs.Shown);
+        string destination = Path.GetDirectoryName(shown[3])!;
+        Directory.Delete(destination, recursive: true);
+        Assert.Equal(("ShowDownloadComplete", "Downloaded 1 of the 1 recording on the instrument."), (shown[0], shown[1]));
+        Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Selmetra", "Data Downloader", "f125b"),
+            Path.GetDirectoryName(destination));
+        Assert.StartsWith(device.Name.Replace(' ', '_') + "_", Path.GetFileName(destination));
+        Assert.NotEmpty(progress);
+        Assert.All(progress, row => Assert.Equal((true, true, "1 of 1 channels"), row));
+        Assert.False(page.ShowProgress);
     }
 
     [Fact]

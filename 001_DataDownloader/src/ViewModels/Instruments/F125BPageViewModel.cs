@@ -261,6 +261,12 @@ namespace DataDownloader.ViewModels.Instruments
                     return;
                 }
 
+                // The progress row, with its Stop, shows while the recordings come down, and no
+                // earlier download's steps with it.
+                Steps.Clear();
+                OnPropertyChanged(nameof(HasSteps));
+                IsDownloading = true;
+
                 string destination = DownloadDestination(driver, fileSafeName, timestamp);
                 log?.Header(AppVersion.Display, Device.Name, [("Address", endpoint.Address), ("Folder", destination)]);
 
@@ -302,6 +308,7 @@ namespace DataDownloader.ViewModels.Instruments
             finally
             {
                 IsRunning = false;
+                IsDownloading = false;
                 SetActivity(Activity.None);
                 log?.Dispose();
                 _cancellation?.Dispose();
