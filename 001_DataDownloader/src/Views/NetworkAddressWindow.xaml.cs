@@ -1,12 +1,12 @@
-using System.Globalization;
 using System.Windows;
 using SeldaLin.Drivers;
 
 namespace DataDownloader.Views;
 
 /// <summary>
-/// Asks for a WiFi instrument's network address and port (80, its HTTP port, unless changed). OK closes the window
-/// only once both read as an endpoint, which <see cref="Endpoint"/> then holds.
+/// Asks for a WiFi instrument's network address, the one thing its downloads take from it (they reach the
+/// instrument's own HTTP port, 80). OK closes the window only once an address is given, which
+/// <see cref="Endpoint"/> then holds.
 /// </summary>
 public partial class NetworkAddressWindow : Window
 {
@@ -16,21 +16,19 @@ public partial class NetworkAddressWindow : Window
         Loaded += (_, _) => AddressBox.Focus();
     }
 
-    /// <summary>The address and port given; null until OK is pressed on a valid pair.</summary>
+    /// <summary>The address given, on port 80; null until OK is pressed on an address.</summary>
     public NetworkEndpoint? Endpoint { get; private set; }
 
     private void Accept(object sender, RoutedEventArgs e)
     {
         string address = AddressBox.Text.Trim();
-        if (address.Length == 0
-            || !int.TryParse(PortBox.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int port)
-            || port is < 1 or > 65535)
+        if (address.Length == 0)
         {
-            ErrorText.Text = "Enter the instrument's address, and a port from 1 to 65535.";
+            ErrorText.Text = "Enter the instrument's address.";
             return;
         }
 
-        Endpoint = new NetworkEndpoint(address, port);
+        Endpoint = new NetworkEndpoint(address, 80);
         DialogResult = true;
     }
 }
