@@ -17,7 +17,6 @@ public abstract record StepMode
     public sealed record Once : StepMode { public static Once Instance { get; } = new(); }
 
     /// CWE or CXE: Command yields the n-th chunk CmdSpec for offset = n*Chunk, length = min(Chunk, Total - offset)
-    /// and is called as Command(step Context, offset, length)
     public sealed record Chunked(int Total, int Chunk, Func<long, int, int, CmdSpec> Command) : StepMode;
 
     /// CLE LogData/Record/FaultData/CountData/CounterData: send once, then every Interval until Samples

@@ -24,7 +24,8 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
             byte[] image = File.ReadAllBytes(sourcePath);
             Solar1000VParse parser = new Solar1000VParse();
             // Every layout keeps the protocol version at the same address, so the newest one finds it.
-            if (!parser.Load_SFT_Json(NewestProtocolVersion))
+            // Load_SFT_Json answers whether it knows the version; a layout that did not load leaves Sft_record null.
+            if (!parser.Load_SFT_Json(NewestProtocolVersion) || parser.Sft_record is null)
                 throw new InvalidOperationException("The SMFT-1000 record layouts are missing from IxveTec.");
             int version = image[Address(parser.Sft_record.protocolVersion_address)];
             if (version > NewestProtocolVersion)

@@ -42,7 +42,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
 
         /// <summary>
         /// Returns false for an unknown version, but still tries to load the V12 layout in that
-        /// case. Also returns false when the layout did not load.
+        /// case.
         /// </summary>
         public bool Load_SFT_Json(int version)
         {
@@ -70,8 +70,8 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
             }
             logger.Debug("Loading protocol version: " + version.ToString());
             SFT_JsonInputFormat? sft_jsonInputFormat = null;
-            // If the resource is missing or does not parse, the exception is swallowed and false is
-            // returned. Sft_record and the protocol version then keep their earlier values.
+            // If the resource is missing or does not parse, the exception is swallowed. Sft_record
+            // and the protocol version then keep their earlier values.
             using (Stream? stream = _assembly.GetManifestResourceStream(name: resourcename))
             {
                 try
@@ -93,7 +93,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
                 // The version is only recorded once a layout has actually been loaded.
                 this.InstrumentProtocolVersion = version;
             }
-            return (found && sft_jsonInputFormat != null);
+            return (found);
         }
 
         /// <summary>
