@@ -39,9 +39,14 @@ public sealed class Selmetra810SdfReaderTests : IDisposable
             command.CommandText =
                 "CREATE TABLE Results (Id int, Label ntext, Reading float, Raw image, Note ntext, Taken datetime);" +
                 "CREATE TABLE Sites (Name ntext);" +
-                "INSERT INTO Results VALUES (42, $label, 2.5, x'00ab', NULL, '2024-03-05 10:20:30.125');" +
-                "INSERT INTO Sites VALUES ('North');";
+                "INSERT INTO Results VALUES ($id, $label, $reading, $raw, NULL, $taken);" +
+                "INSERT INTO Sites VALUES ($site);";
+            command.Parameters.AddWithValue("$id", 42);
             command.Parameters.AddWithValue("$label", "say \"hi\"\n\u0001");
+            command.Parameters.AddWithValue("$reading", 2.5);
+            command.Parameters.AddWithValue("$raw", new byte[] { 0x00, 0xab });
+            command.Parameters.AddWithValue("$taken", "2024-03-05 10:20:30.125");
+            command.Parameters.AddWithValue("$site", "North");
             command.ExecuteNonQuery();
         }
 

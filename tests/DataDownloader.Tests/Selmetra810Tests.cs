@@ -36,8 +36,16 @@ public sealed class Selmetra810Tests : IDisposable
             command.CommandText =
                 "CREATE TABLE Tests (Id int, Step ntext, Reading float, Note ntext);" +
                 "CREATE TABLE Operators (Name ntext);" +
-                "INSERT INTO Tests VALUES (1, 'Earth bond', 0.12, NULL), (2, 'Insulation', 250.5, 'retest');" +
-                "INSERT INTO Operators VALUES ('Ana');";
+                "INSERT INTO Tests VALUES ($id1, $step1, $reading1, NULL), ($id2, $step2, $reading2, $note2);" +
+                "INSERT INTO Operators VALUES ($operator);";
+            command.Parameters.AddWithValue("$id1", 1);
+            command.Parameters.AddWithValue("$step1", "Earth bond");
+            command.Parameters.AddWithValue("$reading1", 0.12);
+            command.Parameters.AddWithValue("$id2", 2);
+            command.Parameters.AddWithValue("$step2", "Insulation");
+            command.Parameters.AddWithValue("$reading2", 250.5);
+            command.Parameters.AddWithValue("$note2", "retest");
+            command.Parameters.AddWithValue("$operator", "Ana");
             command.ExecuteNonQuery();
         }
 
