@@ -28,27 +28,35 @@ public sealed class Selmetra810SdfReaderTests : IDisposable
         return process.ExitCode;
     }
 
+    /// <summary>
+    /// Makes a tester's database: the SQL Server Compact stand-in reads SQLite, so it is made as one, by
+    /// <paramref name="sql"/> with its values as parameters.
+    /// </summary>
+    public static void CreateDatabase(string path, string sql, params (string Name, object Value)[] values)
+    {
+        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
+        connection.Open();
+        using SqliteCommand command = connection.CreateCommand();
+        command.CommandText = sql;
+        foreach ((string name, object value) in values)
+        {
+            command.Parameters.AddWithValue(name, value);
+        }
+
+        command.ExecuteNonQuery();
+    }
+
     [Fact]
     public void Exports_every_table_and_value_kind_to_json()
     {
         string database = Path.Combine(_folder, "tester.sdf");
-        using (var connection = new SqliteConnection($"Data Source={database};Pooling=False"))
-        {
-            connection.Open();
-            using SqliteCommand command = connection.CreateCommand();
-            command.CommandText =
-                "CREATE TABLE Results (Id int, Label ntext, Reading float, Raw image, Note ntext, Taken datetime);" +
-                "CREATE TABLE Sites (Name ntext);" +
-                "INSERT INTO Results VALUES ($id, $label, $reading, $raw, NULL, $taken);" +
-                "INSERT INTO Sites VALUES ($site);";
-            command.Parameters.AddWithValue("$id", 42);
-            command.Parameters.AddWithValue("$label", "say \"hi\"\n\u0001");
-            command.Parameters.AddWithValue("$reading", 2.5);
-            command.Parameters.AddWithValue("$raw", new byte[] { 0x00, 0xab });
-            command.Parameters.AddWithValue("$taken", "2024-03-05 10:20:30.125");
-            command.Parameters.AddWithValue("$site", "North");
-            command.ExecuteNonQuery();
-        }
+        CreateDatabase(database,
+            "CREATE TABLE Results (Id int, Label ntext, Reading float, Raw image, Note ntext, Taken datetime);" +
+            "CREATE TABLE Sites (Name ntext);" +
+            "INSERT INTO Results VALUES ($id, $label, $reading, $raw, NULL, $taken);" +
+            "INSERT INTO Sites VALUES ($site);",
+            ("$id", 42), ("$label", "say \"hi\"\n\u0001"), ("$reading", 2.5), ("$raw", new byte[] { 0x00, 0xab }),
+            ("$taken", "2024-03-05 10:20:30.125"), ("$site", "North"));
 
         string output = Path.Combine(_folder, "out.json");
         Assert.Equal(0, RunReader("--database", database, "--out", output));

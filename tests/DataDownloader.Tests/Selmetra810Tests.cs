@@ -1,7 +1,6 @@
 using System.Text.Json;
 using DataDownloader.Services.FileConversion;
 using IxveTec.Selmetra810;
-using Microsoft.Data.Sqlite;
 
 namespace DataDownloader.Tests;
 
@@ -27,27 +26,14 @@ public sealed class Selmetra810Tests : IDisposable
     [Fact]
     public void Database_converts_through_the_reader_program_with_its_tables()
     {
-        // The SQL Server Compact stand-in reads SQLite, so the database is made as one.
         string database = Path.Combine(_folder, "SelmetraDataDog.sdf");
-        using (var connection = new SqliteConnection($"Data Source={database};Pooling=False"))
-        {
-            connection.Open();
-            using SqliteCommand command = connection.CreateCommand();
-            command.CommandText =
-                "CREATE TABLE Tests (Id int, Step ntext, Reading float, Note ntext);" +
-                "CREATE TABLE Operators (Name ntext);" +
-                "INSERT INTO Tests VALUES ($id1, $step1, $reading1, NULL), ($id2, $step2, $reading2, $note2);" +
-                "INSERT INTO Operators VALUES ($operator);";
-            command.Parameters.AddWithValue("$id1", 1);
-            command.Parameters.AddWithValue("$step1", "Earth bond");
-            command.Parameters.AddWithValue("$reading1", 0.12);
-            command.Parameters.AddWithValue("$id2", 2);
-            command.Parameters.AddWithValue("$step2", "Insulation");
-            command.Parameters.AddWithValue("$reading2", 250.5);
-            command.Parameters.AddWithValue("$note2", "retest");
-            command.Parameters.AddWithValue("$operator", "Ana");
-            command.ExecuteNonQuery();
-        }
+        Selmetra810SdfReaderTests.CreateDatabase(database,
+            "CREATE TABLE Tests (Id int, Step ntext, Reading float, Note ntext);" +
+            "CREATE TABLE Operators (Name ntext);" +
+            "INSERT INTO Tests VALUES ($id1, $step1, $reading1, NULL), ($id2, $step2, $reading2, $note2);" +
+            "INSERT INTO Operators VALUES ($operator);",
+            ("$id1", 1), ("$step1", "Earth bond"), ("$reading1", 0.12),
+            ("$id2", 2), ("$step2", "Insulation"), ("$reading2", 250.5), ("$note2", "retest"), ("$operator", "Ana"));
 
         JsonElement json = Convert(database);
 
