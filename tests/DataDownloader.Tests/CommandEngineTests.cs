@@ -147,12 +147,12 @@ public sealed class CommandEngineTests
     }
 
     [Fact]
-    public void Line_listen_returns_the_lines_without_blanks()
+    public void Line_listen_returns_the_lines_without_blanks_or_over_long_ones()
     {
         var transport = new ScriptedTransport();
-        transport.Feed(B("$GPGGA,1\r\n\r\n$GPRMC,2\n"));
+        transport.Feed(B("$GPGGA,1\r\n\r\n$GPGSV,1,1,12,a,b\n$GPRMC,2\n"));
 
-        RawReply reply = Run(Spec(new PayloadKind.LineListen(2, 2)), transport);
+        RawReply reply = Run(Spec(new PayloadKind.LineListen(2, 2)) with { MaxPayload = 10 }, transport);
 
         Assert.Equal(["$GPGGA,1", "$GPRMC,2"], Records(reply));
     }

@@ -98,7 +98,7 @@ public static class HidPacketLink
         answer.AddRange(first[5..9]);
 
         // Continuation numbering goes on from the first reply packet's number, without the flag.
-        byte count = (byte)(sent + 1);
+        byte count = (byte)((sent + 1) & MaxCount);
         while (answer.Count < length)
         {
             var continuation = new byte[FrameSize];

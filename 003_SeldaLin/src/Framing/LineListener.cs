@@ -19,6 +19,7 @@ public static class LineListener
         var records = new List<byte[]>();
         var current = new List<byte>();
         int strike = 0;
+        bool overLong = false;
 
         void CompleteLine()
         {
@@ -55,14 +56,15 @@ public static class LineListener
 
             if (value == '\n')
             {
-                CompleteLine();
+                if (!overLong) CompleteLine();
+                overLong = false;
                 continue;
             }
 
+            if (overLong) continue;
             current.Add(value);
-            // After a clear, the bytes up to the next LF are kept and become a record of their
-            // own.
-            if (current.Count > maxPayload) current.Clear(); // an over-long line is dropped
+            // An over-long line is dropped whole: its bytes up to the next LF are skipped too.
+            if (current.Count > maxPayload) { current.Clear(); overLong = true; }
         }
 
         // Cancellation before any complete line ends here as NoData.

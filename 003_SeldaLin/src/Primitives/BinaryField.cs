@@ -37,7 +37,7 @@ public readonly record struct BinaryField(int Start, int Size, ushort Mask = 0xF
         if (Mask != 0xFFFF) return value;
         // Values above the threshold are negative; for one byte, 0xFF gives -1. Four-byte fields
         // are read through an int cast.
-        long threshold = Size switch { 1 => 0x80, 2 => 0x8000, 3 => 0x7FFFFF, _ => -1 };
+        long threshold = Size switch { 1 => 0x7F, 2 => 0x7FFF, 3 => 0x7FFFFF, _ => -1 };
         if (threshold < 0) return (int)value;
         return value <= threshold ? value : value - (1L << (8 * Size));
     }
