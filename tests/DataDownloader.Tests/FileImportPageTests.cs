@@ -52,7 +52,7 @@ public sealed class FileImportPageTests : IDisposable
     {
         string archive = Archive(
             Path.Combine(_folder, "route.tar"),
-            ("route/tree.xml", Text("<tree><m data_ref=\"results/m1.dat\" data_type=\"double\"/><m content_ref=\"results/m2.dat\"/></tree>")),
+            ("route/tree.xml", Text("<tree><m data_ref=\"results/m1.dat\" data_type=\"double\"/><m content_ref=\"results/m2.DAT\"/></tree>")),
             ("route/results/m1.dat", [.. BitConverter.GetBytes(1.5), .. BitConverter.GetBytes(-2.0)]),
             ("route/results/m2.dat", BitConverter.GetBytes(0.1f)));
         var page = Page(VibScanner2RouteConverter.ConverterKey);
@@ -67,9 +67,10 @@ public sealed class FileImportPageTests : IDisposable
             ["ShowDownloadComplete", "Export complete.", "2 measurement files converted to CSV, 1 document updated.", destination],
             Assert.Single(_dialogs.Shown));
         Assert.Equal($"Exported route.tar to {destination}.", _status[^1]);
-        // Each .dat is read at the width its document declares (single when none), and the references follow.
+        // Each .dat is read and spelled at the width its document declares (single when none), and the references
+        // follow, whatever the case of their extension.
         Assert.Equal("1.5\n-2.0\n", Read(destination, "route", "results", "m1.csv"));
-        Assert.Equal("0.10000000149011612\n", Read(destination, "route", "results", "m2.csv"));
+        Assert.Equal("0.1\n", Read(destination, "route", "results", "m2.csv"));
         Assert.Empty(Directory.GetFiles(destination, "*.dat", SearchOption.AllDirectories));
         Assert.Equal(
             "<tree><m data_ref=\"results/m1.csv\" data_type=\"double\"/><m content_ref=\"results/m2.csv\"/></tree>",

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DataDownloader.Services.FileConversion;
+using IxveTec.Smft1000.Models.MVVM_Models.SOLAR.Measurements;
 using IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V;
 
 namespace DataDownloader.Tests;
@@ -106,6 +107,21 @@ public sealed class Smft1000Tests : IDisposable
         string missing = Path.Combine(_folder, "missing.bin");
         var notFound = Assert.Throws<FileConversionException>(() => converter.Convert(missing, Path.Combine(_folder, "out.json")));
         Assert.EndsWith(missing, notFound.Message);
+    }
+
+    [Fact]
+    public void The_nominal_curve_of_a_result_without_its_maximum_power_point_is_empty()
+    {
+        var result = new TestResultModel();
+        result.Parameters.AddRange(
+        [
+            new ParameterModel { Name = TestStepConstants.PM_DefaultNameNumberOfModulesInString, Value = "20" },
+            new ParameterModel { Name = TestStepConstants.PM_DefaultNameNumberOfStringsInParallel, Value = "2" },
+            new ParameterModel { Name = TestStepConstants.PM_DefaultNameVOC, Value = "40" },
+            new ParameterModel { Name = TestStepConstants.PM_DefaultNameISC, Value = "9" },
+        ]);
+
+        Assert.Empty(TestStepConstants.CreateNomIVCurvePoints(result, "1"));
     }
 
     private JsonNode Convert(RecordFile file)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using IxveTec.Common;
@@ -111,7 +112,8 @@ public sealed class VibScanner2RouteExporter
             var output = new StringBuilder();
             for (var index = 0; index < block.Count; index++)
             {
-                output.Append(PythonNumber.Format(block[index]));
+                // A single is spelled at its own width, so 0.1f reads 0.1 rather than its widening to double.
+                output.Append(PythonNumber.Format(block.IsDouble ? block[index] : double.Parse(block.Format(index), CultureInfo.InvariantCulture)));
                 output.Append('\n');
             }
 
@@ -173,7 +175,7 @@ public sealed class VibScanner2RouteExporter
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>Every sample file name the documents carry, wherever in them it appears.</summary>
-    private static readonly Regex DataFileName = new(@"[\w.-]+\.dat", RegexOptions.Compiled);
+    private static readonly Regex DataFileName = new(@"[\w.-]+\.dat", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly UTF8Encoding Utf8NoBom = new(encoderShouldEmitUTF8Identifier: false);
 

@@ -590,10 +590,9 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
         {
             // sestavení I V curve bodů
             List<IVCurveModel> ivpoints = new List<IVCurveModel>();
-            // The current list sets the point count, and voltagePoints is indexed with the same i.
-            // If there are fewer voltage points than current points, the exception goes up to
-            // Get_Values, which then returns null.
-            for (int i = 0; i < ivCurve.currentPoints.Count; i++)
+            // Points are paired up to the shorter of the two lists, so a curve whose voltage or
+            // current samples end early keeps the pairs it has.
+            for (int i = 0; i < System.Math.Min(ivCurve.currentPoints.Count, ivCurve.voltagePoints.Count); i++)
             {
                 IVCurveModel ivpoint = new IVCurveModel();
                 ivpoint.U = ivCurve.voltagePoints[i].value;

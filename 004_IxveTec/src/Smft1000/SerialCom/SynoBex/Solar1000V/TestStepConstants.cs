@@ -680,36 +680,37 @@ public class TestStepConstants
             nParallelStrings = 1;
         }
 
-        // The factor string is converted without a guard, so a non-numeric factor throws instead
-        // of returning the empty list.
-        double irradiance = Convert.ToDouble(factor);
+        double irradiance;
+        if (!double.TryParse(factor, out irradiance))
+        {
+            return ivCurveData;
+        }
 
         double vmpp;
-        // These lookups dereference the parameter directly, so a missing Vmpp, Voc, Impp or Isc
-        // throws rather than returning the empty list.
+        // A missing Vmpp, Voc, Impp or Isc parameter reads as null, which does not parse.
         if (!double.TryParse(
-                testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameVmpp).Value,
+                testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameVmpp)?.Value,
                 out vmpp))
         {
             return ivCurveData;
         }
 
         double voc;
-        if (!double.TryParse(testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameVOC).Value,
+        if (!double.TryParse(testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameVOC)?.Value,
                 out voc))
         {
             return ivCurveData;
         }
 
         double impp;
-        if (!double.TryParse(testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameImpp).Value,
+        if (!double.TryParse(testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameImpp)?.Value,
                 out impp))
         {
             return ivCurveData;
         }
 
         double isc;
-        if (!double.TryParse(testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameISC).Value,
+        if (!double.TryParse(testResult.Parameters.FirstOrDefault(o => o.Name == PM_DefaultNameISC)?.Value,
                 out isc))
         {
             return ivCurveData;
@@ -971,9 +972,9 @@ public class TestStepConstants
         }
 
 
-        // Seeding with "0" lets the first comparison parse a number even before any point has set
-        // Pmpp.
+        // Pmpp reads "0" until a point sets it; maxPower keeps the unrounded power it was set from.
         iVCurveResultModel.Pmpp = "0";
+        double maxPower = double.MinValue;
         for (int i = 0; i < testResult.IvCurvePointsMeas.Count; i++)
         {
             // STC current shift: each point gets Isc_meas scaled from measured irradiance to 1000
@@ -1013,10 +1014,11 @@ public class TestStepConstants
                 iVCurveResultModel.Voc = roundedParameterVolt.ToString();
             }
 
-            // Pmpp is stored as an "F0" string and parsed back each iteration, so the comparison
-            // runs against the whole-number value, not the unrounded power.
-            if (p > Convert.ToDouble(iVCurveResultModel.Pmpp))
+            // Pmpp is stored as an "F0" string, so the comparison runs against the unrounded
+            // maximum kept beside it rather than its whole-number spelling.
+            if (p > maxPower)
             {
+                maxPower = p;
                 iVCurveResultModel.Pmpp = (p).ToString("F0");
                 iVCurveResultModel.Vmpp = roundedParameterVolt.ToString();
                 iVCurveResultModel.Impp = roundedParameterCurr.ToString();

@@ -76,7 +76,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             RegexOptions options = RegexOptions.IgnoreCase;
             Regex r = new Regex(s, options);
             // Only hex digits are accepted, with no spaces, dashes or other separators.
-            Match m = Regex.Match(text, s);
+            Match m = r.Match(text);
             string str = m.Value;
             return m.Success;
         }

@@ -73,7 +73,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 
         public string ToStringRealData(byte[] data)
         {
-            int l = 0;
+            int l = len;
             for (int i = 0; i < (int)len; i++)
             {
                 if (data[i] == 00)
