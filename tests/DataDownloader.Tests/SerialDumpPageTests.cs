@@ -43,6 +43,15 @@ public sealed class SerialDumpPageTests : IDisposable
         var page = new SimulatedSerialDumpPage(device, dialogs, status.Add, [device], ports, Open);
         Assert.Equal("COM4", page.SerialSettings.SerialPort);
 
+        // Get Data is refused while the page's own search runs, as the two share one cancellation.
+        var getDataWhileSearching = new List<bool>();
+        page.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(page.IsRunning) && page.IsRunning) getDataWhileSearching.Add(page.DownloadCommand.CanExecute(null));
+        };
+        await page.DetectPortCommand.ExecuteAsync();
+        Assert.Equal([false], getDataWhileSearching);
+
         var found = new InstrumentPortDetector((settings, _) => Open(settings), _ => new StepClock())
             .Detect(InstrumentDriverCatalog.Resolve(device.Driver)!, page.SerialSettings.ToSettings(), [.. page.SerialSettings.Ports]);
         Assert.Equal("Found LOGGER on COM1 (serial SN7).", found.Message);

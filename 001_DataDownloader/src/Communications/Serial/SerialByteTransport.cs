@@ -10,7 +10,8 @@ public sealed class SerialByteTransport : SeldaLin.Transport.IByteTransport
 {
     private readonly SerialPort _port;
     private readonly SeldaLin.Engine.Pacing _pacing;
-    private readonly string _description;
+    private readonly string _framing;
+    private string _description;
     private bool _disposed;
 
     /// <summary>Creates and immediately opens the port.</summary>
@@ -24,9 +25,9 @@ public sealed class SerialByteTransport : SeldaLin.Transport.IByteTransport
 
         _port = SerialSettingsMapper.CreatePort(settings);
         // This builds a label such as "COM3 9600 8N1", used in every error message this transport
-        // throws.
-        _description = $"{settings.SerialPort} {settings.BaudRate} " +
-                       $"{settings.DataBits}{ParityCode(settings.Parity)}{settings.StopBits}";
+        // throws; SetBaud rebuilds it with the new rate.
+        _framing = $"{settings.DataBits}{ParityCode(settings.Parity)}{settings.StopBits}";
+        _description = $"{settings.SerialPort} {settings.BaudRate} {_framing}";
         try
         {
             _port.Open();
@@ -113,6 +114,7 @@ public sealed class SerialByteTransport : SeldaLin.Transport.IByteTransport
             // Let buffered output drain before reconfiguring.
             _port.BaseStream.Flush();
             _port.BaudRate = baud;
+            _description = $"{_port.PortName} {baud} {_framing}";
 
             // Drop anything left over from the old rate.
             _port.DiscardInBuffer();

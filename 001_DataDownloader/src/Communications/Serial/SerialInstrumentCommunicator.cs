@@ -93,8 +93,8 @@ public sealed class SerialInstrumentCommunicator : IInstrumentCommunicator
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // The port is not closed on an I/O failure, so the next query's Open sees IsOpen and
-            // does not reopen it.
+            // An I/O failure leaves the port broken, so it is dropped too and the next query reopens it.
+            Close();
             throw new InvalidOperationException("Connection to the instrument was lost.", ex);
         }
         finally

@@ -132,10 +132,10 @@ namespace DataDownloader.ViewModels.Instruments
         protected override string NextStepHint => "Choose what to download from the cards below.";
 
         /// <summary>
-        /// Needs a driver and no action in progress. It is re-evaluated whenever SetActivity raises
-        /// the commands' change notifications.
+        /// Needs a driver and no action or search in progress. It is re-evaluated whenever SetActivity
+        /// raises the commands' change notifications.
         /// </summary>
-        private bool CanStart() => HasDriver && _activity == Activity.None;
+        private bool CanStart() => HasDriver && _activity == Activity.None && !IsRunning;
 
         protected override IInstrumentDriver DriverForDownload()
             => new F125BDriver { Download = _download };
@@ -341,15 +341,12 @@ namespace DataDownloader.ViewModels.Instruments
 
         /// <summary>
         /// If the base page goes idle by any route, the activity is cleared too, so the commands
-        /// cannot stay disabled.
+        /// cannot stay disabled; going busy re-queries them too, since CanStart reads IsRunning.
         /// </summary>
         protected override void OnBusyChanged()
         {
             base.OnBusyChanged();
-            if (!IsRunning)
-            {
-                SetActivity(Activity.None);
-            }
+            SetActivity(IsRunning ? _activity : Activity.None);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ public class Irr2PageViewModel : SerialDumpPageViewModel
         _from = _to - DefaultWindow;
     }
 
-    private bool CanStart() => HasDriver && _activity == Activity.None;
+    private bool CanStart() => HasDriver && _activity == Activity.None && !IsRunning;
 
     public AsyncRelayCommand DownloadLoggedCommand { get; }
 

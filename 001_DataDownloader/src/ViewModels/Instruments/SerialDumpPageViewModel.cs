@@ -77,9 +77,9 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
             SerialSettings.UsePortSource(RankedPorts);
         }
 
-        // Download is gated only on a driver, not on IsRunning. Re-entry during a run is not
-        // blocked by this predicate.
-        DownloadCommand = new AsyncRelayCommand(DownloadAsync, () => HasDriver);
+        // Download is refused while a search or another download runs, because both share the
+        // single _cancellation slot.
+        DownloadCommand = new AsyncRelayCommand(DownloadAsync, () => HasDriver && !IsRunning);
         CancelCommand = new RelayCommand(Cancel, () => IsRunning);
         // Detection is refused while anything is running, because every search shares the single
         // _cancellation slot with downloads.
@@ -200,8 +200,9 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
             {
                 OnPropertyChanged(nameof(HasSteps));
                 OnPropertyChanged(nameof(IsBusy));
-                // Command availability depends on IsRunning, so both commands must be told to
-                // re-evaluate or their buttons stay stale.
+                // Command availability depends on IsRunning, so every command must be told to
+                // re-evaluate or its button stays stale.
+                DownloadCommand.NotifyCanExecuteChanged();
                 CancelCommand.NotifyCanExecuteChanged();
                 DetectPortCommand.NotifyCanExecuteChanged();
                 OnBusyChanged();
@@ -279,7 +280,7 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
         // A USB instrument is found by its device id rather than by a port the
         // person chooses, so neither the port list nor connection settings are
         // relevant to it.
-        if (IsUsbHid || IsWiFi || SerialSettings.SerialPort.Length > 0)
+        if (IsUsbHid || IsWiFi || (!IsBluetoothLe && SerialSettings.SerialPort.Length > 0))
         {
             return true;
         }
