@@ -53,7 +53,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
 
         public bool IsCommand(PacketType type) => m_bytes.Length > 1 && m_bytes[1] == (byte)type;
 
-        public bool checkCheksum()
+        public bool checkChecksum()
         {
             if (m_bytes.Length < 5)
                 return false;
