@@ -57,12 +57,12 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         public byte[] setFieldData(string strData)
         {
             // The text is parsed as hex into bytes first, then encoded for the packet.
-            return SFT_Packet.HexNiblleToAsciiByte(SFT_Packet.HexStringToBytes(strData));
+            return SFT_Packet.HexNibbleToAsciiByte(SFT_Packet.HexStringToBytes(strData));
         }
 
         public byte[] setFieldType()
         {
-            return SFT_Packet.HexNiblleToAsciiByte(BitConverter.GetBytes((short)InputFields.Types.DataType.STRING2048));
+            return SFT_Packet.HexNibbleToAsciiByte(BitConverter.GetBytes((short)InputFields.Types.DataType.STRING2048));
         }
 
         //Constraints

@@ -69,7 +69,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
                 data[i] = str[i];
 
             }
-            return SFT_Packet.HexNiblleToAsciiByte(data);
+            return SFT_Packet.HexNibbleToAsciiByte(data);
         }
         public byte[] setFieldData(object data)
         {
@@ -78,7 +78,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 
         public byte[] setFieldType()
         {
-            return SFT_Packet.HexNiblleToAsciiByte(BitConverter.GetBytes((short)InputFields.Types.DataType.SERIAL_NUM));
+            return SFT_Packet.HexNibbleToAsciiByte(BitConverter.GetBytes((short)InputFields.Types.DataType.SERIAL_NUM));
         }
 
         public byte[] setRealDataBytes(string strData)

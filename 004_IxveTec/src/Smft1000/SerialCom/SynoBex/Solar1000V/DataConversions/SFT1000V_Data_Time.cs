@@ -109,12 +109,12 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
                 outData[i] = data[i];
             }
 
-            return SFT_Packet.HexNiblleToAsciiByte(outData);
+            return SFT_Packet.HexNibbleToAsciiByte(outData);
         }
 
         public byte[] setFieldType()
         {
-            return SFT_Packet.HexNiblleToAsciiByte(BitConverter.GetBytes((short)InputFields.Types.DataType.TIME));
+            return SFT_Packet.HexNibbleToAsciiByte(BitConverter.GetBytes((short)InputFields.Types.DataType.TIME));
         }
 
         //accepted string format - 23:59:59

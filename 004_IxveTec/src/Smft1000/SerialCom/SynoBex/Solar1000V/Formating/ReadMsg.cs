@@ -13,7 +13,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
         /// </summary>
         public override PacketType createRead(byte[] hexAddress, DataType type, int lenRAW)
         {
-            byte[] hexAddress_ascii = SFT_Packet.HexNiblleToAsciiByte(hexAddress);
+            byte[] hexAddress_ascii = SFT_Packet.HexNibbleToAsciiByte(hexAddress);
             byte[] hexLength = FactoryType.CreateType(type, lenRAW).setFieldType();
 
             m_packet = new SFT_Packet(PacketType.Read, hexAddress_ascii, hexLength);

@@ -33,7 +33,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
         public SFT_Packet(PacketType type, byte[] asciiAddress, byte[] asciiLength)
         {
             byte[] body = [(byte)type, .. asciiAddress, .. asciiLength];
-            m_bytes = [Stx, .. body, .. HexNiblleToAsciiByte([Sum(body)]), Etx];
+            m_bytes = [Stx, .. body, .. HexNibbleToAsciiByte([Sum(body)]), Etx];
         }
 
         public SFT_Packet(byte[] received)
@@ -42,9 +42,9 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
         }
 
         /// <summary>Each byte becomes two ASCII hex characters, high nibble first: 0x3A gives "3A".</summary>
-        public static byte[] HexNiblleToAsciiByte(byte[] data) => Encoding.ASCII.GetBytes(Convert.ToHexString(data));
+        public static byte[] HexNibbleToAsciiByte(byte[] data) => Encoding.ASCII.GetBytes(Convert.ToHexString(data));
 
-        /// <summary>The reverse of HexNiblleToAsciiByte: "3A" gives 0x3A.</summary>
+        /// <summary>The reverse of HexNibbleToAsciiByte: "3A" gives 0x3A.</summary>
         public static byte[] AsciiByteToHexNibble(byte[] ascii) => Convert.FromHexString(Encoding.ASCII.GetString(ascii));
 
         public static byte[] HexStringToBytes(string hex) => Convert.FromHexString(hex);
