@@ -45,10 +45,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
         /// </summary>
         public override bool IsOk()
         {
-            bool result1 = m_packet.IsStartEnd();
-            bool result2 = m_packet.IsCommand(PacketType.Read);
-            bool result3 = m_packet.checkChecksum();
-            return result1 & result2 & result3;
+            return m_packet.IsStartEnd() & m_packet.IsCommand(PacketType.Read) & m_packet.checkChecksum();
         }
     }
 }

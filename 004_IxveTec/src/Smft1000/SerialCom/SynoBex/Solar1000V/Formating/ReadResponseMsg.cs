@@ -47,11 +47,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.Formating
         /// </summary>
         public override bool IsOk()
         {
-            bool result1 = m_packet.IsStartEnd();
-            bool result2 = m_packet.IsCommand(SFT_Packet.PacketType.ReadResponse);
-            bool result3 = m_packet.checkChecksum();
-
-            return result1 & result2 & result3;
+            return m_packet.IsStartEnd() & m_packet.IsCommand(SFT_Packet.PacketType.ReadResponse) & m_packet.checkChecksum();
         }
 
         public override SFT_Packet.PacketType createWrite(byte[] hexAddress, SFT_Packet.DataType type, object data)
