@@ -75,11 +75,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             }
             // Example: decoded bytes 0x1E 0x2D 0x0D give 0x000D2D1E, which is "13:45:30".
             time = BitConverter.ToUInt32(timeBytes, 0);
-            uint hr, min, sec;
-            hr = hour;
-            min = minute;
-            sec = second;
-            return hr.ToString("00") + ":" + min.ToString("00") + ":" + sec.ToString("00");
+            return hour.ToString("00") + ":" + minute.ToString("00") + ":" + second.ToString("00");
         }
 
         public string ToStringRealData(byte[] data)
@@ -185,12 +181,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             if (minute > 59) minute = 0;
             if (second > 59) second = 0;
 
-            string str1 = hour.ToString("00");
-            string str2 = minute.ToString("00");
-            string str3 = second.ToString("00");
-
-
-            return str1 + ":" + str2 + ":" + str3;
+            return hour.ToString("00") + ":" + minute.ToString("00") + ":" + second.ToString("00");
         }
 
         public byte[] setRealDataBytes(string strData)
