@@ -44,7 +44,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 
             int l = len;
             // The text ends at the first zero byte. If there is no zero, all 16 bytes are used.
-            for (int i = 0; i < (int)len; i++)
+            for (int i = 0; i < len; i++)
             {
                 if (data[i] == 00)
                 {
@@ -110,7 +110,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             // Reads from position and stops at the first zero byte. If there is no zero, data must
             // hold position + 16 bytes.
             int l = len;
-            for (int i = 0; i < (int)len; i++)
+            for (int i = 0; i < len; i++)
             {
                 if (data[position + i] == 00)
                 {

@@ -74,7 +74,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         public string ToStringRealData(byte[] data)
         {
             int l = len;
-            for (int i = 0; i < (int)len; i++)
+            for (int i = 0; i < len; i++)
             {
                 if (data[i] == 00)
                 {
@@ -92,7 +92,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             // The text ends at the first zero byte within 32. If there is none, all 32 bytes from
             // position are returned.
             int l = len;
-            for (int i = 0; i < (int)len; i++)
+            for (int i = 0; i < len; i++)
             {
                 if (data[position + i] == 00)
                 {

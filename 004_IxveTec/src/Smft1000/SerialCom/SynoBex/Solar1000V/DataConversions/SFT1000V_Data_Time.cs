@@ -69,7 +69,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             // The fourth byte stays zero so ToUInt32 has four bytes to read, which keeps bits
             // 24-31 clear.
             byte[] timeBytes = new byte[len + 1];
-            for (int i = 0; i < (int)len; i++)
+            for (int i = 0; i < len; i++)
             {
                 timeBytes[i] = dataNibbles[i];
             }
@@ -169,7 +169,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             // getRealData.
             byte[] tempData = new byte[len + 1];
             // Pull three bytes of data out into a new byte array
-            for (int i = 0; i < (int)len; i++)
+            for (int i = 0; i < len; i++)
             {
                 tempData[i] = data[position + i];
             }
