@@ -58,11 +58,11 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         {
             // BitConverter uses the machine byte order, which is little-endian on the usual .NET
             // platforms, so bytes 0x10 0x00 give "16". position + 1 must be inside data.
-            ushort filenamebytes = BitConverter.ToUInt16(data, position);
+            ushort recordLength = BitConverter.ToUInt16(data, position);
             // Check for invalid record length data - values larger than 4096
-            if (filenamebytes > 4096) filenamebytes = 0;
+            if (recordLength > 4096) recordLength = 0;
             // A value over 4096 comes out as "0".
-            return filenamebytes.ToString();
+            return recordLength.ToString();
         }
 
         public string ToStringRealData(byte[] data)
