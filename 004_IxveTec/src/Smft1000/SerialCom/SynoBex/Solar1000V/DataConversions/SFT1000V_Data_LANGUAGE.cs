@@ -67,20 +67,20 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         {
             // Any byte other than 1 or 10 falls through the switch and returns "NA", so an unknown
             // code never throws.
-            string t = "NA";
+            string str = "NA";
             // Reads exactly one byte; min and max are ignored, and a position outside data throws
             // IndexOutOfRangeException.
             switch (data[position])
             {
                 case (byte)Type.German:
-                    t = "German";
+                    str = "German";
                     break;
                 case (byte)Type.English:
-                    t = "English";
+                    str = "English";
                     break;
             }
 
-            return t;
+            return str;
         }
 
         // Required by interface IfType

@@ -54,35 +54,35 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         public string ToStringRealData(byte[] data, int position, string min, string max)
         {
 
-            byte k = data[position];
+            byte evalByte = data[position];
             // min must be a decimal string that fits in a byte, or Convert.ToByte throws.
-            byte l = Convert.ToByte(min);
+            byte bitOffset = Convert.ToByte(min);
             // Example: byte 0xB4 with min "2" gives 0xB4 >> 2 = 0x2D. Masking with 3 then leaves
             // 1, so the result is "1".
-            int ii = k >> l;
+            int option = evalByte >> bitOffset;
             byte mask = 3;
-            ii = ii & mask;
+            option = option & mask;
             // After the two-bit mask the value is always 0-3, so one case always matches and "NA"
             // is never returned.
-            string t = "NA";
-            switch (ii)
+            string str = "NA";
+            switch (option)
             {
                 case ((int)Type.OPT_0):
-                    t = "0";
+                    str = "0";
                     break;
                 case ((int)Type.OPT_1):
-                    t = "1";
+                    str = "1";
                     break;
                 case ((int)Type.OPT_2):
-                    t = "2";
+                    str = "2";
                     break;
                 case (int)Type.OPT_3:
-                    t = "3";
+                    str = "3";
                     break;
 
             }
 
-            return t;
+            return str;
         }
 
         public byte[] setRealDataBytes(string strData)
