@@ -71,15 +71,15 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             uint value = (uint)(BitConverter.ToUInt16(data, position) & dataTempMask);
             // Flags in the second byte are 0x10 for sign, 0x20 for one decimal place, 0x40 for
             // Fahrenheit and 0x80 for valid.
-            byte signFlag = (byte)(data[position + 1]);
-            uint IntDecimalFlag = (uint)((signFlag & tempSignMask) >> 4);
+            byte flagByte = (byte)(data[position + 1]);
+            uint IntSignFlag = (uint)((flagByte & tempSignMask) >> 4);
             // Since this comes from a single bit, there are only ever 0 or 1 decimal places.
-            uint IntDecimalPlaces = (uint)((signFlag & decimalMask) >> 5);
-            uint IntValueFlag = (uint)((signFlag & tempScaleMask) >> 6);
+            uint IntDecimalPlaces = (uint)((flagByte & decimalMask) >> 5);
+            uint IntScaleFlag = (uint)((flagByte & tempScaleMask) >> 6);
 
 
             // If the valid bit is clear, the result is "---" whatever the value.
-            if ((signFlag & validFlagMask) >> 7 == 1)
+            if ((flagByte & validFlagMask) >> 7 == 1)
             {
                 string TempString = "";
                 if (IntDecimalPlaces != 0)
@@ -100,11 +100,11 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
                     TempString = value.ToString();
                 }
                 // Add the negative sign if it's negative
-                if (IntDecimalFlag == 1)
+                if (IntSignFlag == 1)
                 {
                     TempString = "-" + TempString;
                 }
-                if (IntValueFlag == 1)
+                if (IntScaleFlag == 1)
                 {
                     TempString += " °F";
                 }
