@@ -68,10 +68,10 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 
             // In the usual little-endian order, data[position + 1] is the upper byte. The mask
             // keeps the first byte and the low nibble of the second.
-            uint value = (uint)(BitConverter.ToUInt16(data, position) & dataTempMask);
+            uint value = BitConverter.ToUInt16(data, position) & dataTempMask;
             // Flags in the second byte are 0x10 for sign, 0x20 for one decimal place, 0x40 for
             // Fahrenheit and 0x80 for valid.
-            byte flagByte = (byte)(data[position + 1]);
+            byte flagByte = data[position + 1];
             uint IntSignFlag = (uint)((flagByte & tempSignMask) >> 4);
             // Since this comes from a single bit, there are only ever 0 or 1 decimal places.
             uint IntDecimalPlaces = (uint)((flagByte & decimalMask) >> 5);
@@ -86,7 +86,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
                 {
                     // Example: bytes 0xFB 0xB0 give value 251 with valid, sign and decimal bits
                     // set, so the result is "-25.1 °C".
-                    decimal newValue = (decimal)value;
+                    decimal newValue = value;
                     for (int count = 0; count < IntDecimalPlaces; count++)
                     {
                         newValue = newValue / 10;
