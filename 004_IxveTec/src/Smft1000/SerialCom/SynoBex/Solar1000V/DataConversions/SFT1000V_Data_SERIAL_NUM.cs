@@ -42,19 +42,19 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             // The packet characters are decoded back to bytes before the text is read.
             byte[] data = SFT_Packet.AsciiByteToHexNibble(inputData);
 
-            int l = len;
+            int textLength = len;
             // The text ends at the first zero byte. If there is no zero, all 16 bytes are used.
             for (int i = 0; i < len; i++)
             {
                 if (data[i] == 00)
                 {
-                    l = i;
+                    textLength = i;
                     break;
                 }
             }
 
 
-            return System.Text.Encoding.ASCII.GetString(data, 0, l);
+            return System.Text.Encoding.ASCII.GetString(data, 0, textLength);
         }
 
         public byte[] setFieldData(string strData)
@@ -109,17 +109,17 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         {
             // Reads from position and stops at the first zero byte. If there is no zero, data must
             // hold position + 16 bytes.
-            int l = len;
+            int textLength = len;
             for (int i = 0; i < len; i++)
             {
                 if (data[position + i] == 00)
                 {
-                    l = i;
+                    textLength = i;
                     break;
                 }
             }
 
-            return System.Text.Encoding.ASCII.GetString(data, position, l);
+            return System.Text.Encoding.ASCII.GetString(data, position, textLength);
         }
 
 

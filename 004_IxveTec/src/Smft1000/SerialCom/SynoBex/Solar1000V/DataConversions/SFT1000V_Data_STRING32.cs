@@ -73,36 +73,36 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 
         public string ToStringRealData(byte[] data)
         {
-            int l = len;
+            int textLength = len;
             for (int i = 0; i < len; i++)
             {
                 if (data[i] == 00)
                 {
-                    l = i;
+                    textLength = i;
                     break;
                 }
             }
 
 
-            return System.Text.Encoding.ASCII.GetString(data, 0, l);
+            return System.Text.Encoding.ASCII.GetString(data, 0, textLength);
         }
 
         public string ToStringRealData(byte[] data, int position, string min, string max)
         {
             // The text ends at the first zero byte within 32. If there is none, all 32 bytes from
             // position are returned.
-            int l = len;
+            int textLength = len;
             for (int i = 0; i < len; i++)
             {
                 if (data[position + i] == 00)
                 {
-                    l = i;
+                    textLength = i;
                     break;
                 }
             }
 
 
-            return System.Text.Encoding.ASCII.GetString(data, position, l);
+            return System.Text.Encoding.ASCII.GetString(data, position, textLength);
         }
     }
 
