@@ -72,13 +72,12 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
             if (text == null || text == "") return false;
 
             //note unknown length of string, so addressing special case.
-            string s = @"^[0-9A-F]+$";
+            string pattern = @"^[0-9A-F]+$";
             RegexOptions options = RegexOptions.IgnoreCase;
-            Regex r = new Regex(s, options);
+            Regex regex = new Regex(pattern, options);
             // Only hex digits are accepted, with no spaces, dashes or other separators.
-            Match m = r.Match(text);
-            string str = m.Value;
-            return m.Success;
+            Match match = regex.Match(text);
+            return match.Success;
         }
 
         public bool checkMinMax(string input, string min, string max)

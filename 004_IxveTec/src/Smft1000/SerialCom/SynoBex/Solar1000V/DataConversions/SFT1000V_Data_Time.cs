@@ -122,13 +122,10 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 
             // Hour 0-23, and minute and second 0-59. Each can have one or two digits, so "7:5:9"
             // passes.
-            string s = @"^(?:(?:[0-1]{0,1}[0-9])|(?:2[0-3])):[0-5]{0,1}[0-9]:[0-5]{0,1}[0-9]$";
-            RegexOptions options = RegexOptions.IgnoreCase;
-            Regex r = new Regex(s, options);
+            string pattern = @"^(?:(?:[0-1]{0,1}[0-9])|(?:2[0-3])):[0-5]{0,1}[0-9]:[0-5]{0,1}[0-9]$";
 
-            Match m = Regex.Match(text, s);
-            string str = m.Value;
-            return m.Success;
+            Match match = Regex.Match(text, pattern);
+            return match.Success;
 
         }
 
