@@ -87,10 +87,10 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         {
             // Expects three parts separated by colons. Fewer parts throw IndexOutOfRangeException,
             // and non-numeric parts throw FormatException.
-            string[] temp = strData.Split(':');
-            uint newHour = System.Convert.ToUInt32(temp[0]);
-            uint newMinute = System.Convert.ToUInt32(temp[1]);
-            uint newSecond = System.Convert.ToUInt32(temp[2]);
+            string[] parts = strData.Split(':');
+            uint newHour = System.Convert.ToUInt32(parts[0]);
+            uint newMinute = System.Convert.ToUInt32(parts[1]);
+            uint newSecond = System.Convert.ToUInt32(parts[2]);
             hour = newHour;
             minute = newMinute;
             second = newSecond;
@@ -185,10 +185,10 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
         {
             // Parses the same way as setFieldData, but returns the raw three bytes with no packet
             // encoding.
-            string[] temp = strData.Split(':');
-            uint newHour = System.Convert.ToUInt32(temp[0]);
-            uint newMinute = System.Convert.ToUInt32(temp[1]);
-            uint newSecond = System.Convert.ToUInt32(temp[2]);
+            string[] parts = strData.Split(':');
+            uint newHour = System.Convert.ToUInt32(parts[0]);
+            uint newMinute = System.Convert.ToUInt32(parts[1]);
+            uint newSecond = System.Convert.ToUInt32(parts[2]);
             hour = newHour;
             minute = newMinute;
             second = newSecond;
