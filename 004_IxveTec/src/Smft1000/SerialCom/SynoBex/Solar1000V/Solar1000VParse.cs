@@ -182,7 +182,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
                 {
                     // The function code is the raw byte at this position, not decoded text.
                     function = response[row.position];
-                    sftDataTypeSubf = getSubfuctionType((ushort)function);
+                    sftDataTypeSubf = getSubfunctionType((ushort)function);
                 }
                 // The loop ends at the Subfunction row, so any header row after it in the layout
                 // is never decoded. The Function row must come before Subfunction, otherwise the
@@ -419,7 +419,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
         /// <summary>
         /// Chooses the data type used to decode the subfunction byte for the given function byte.
         /// </summary>
-        private static DataType getSubfuctionType(ushort functionCode)
+        private static DataType getSubfunctionType(ushort functionCode)
         {
             DataType dt = DataType.DNU;
             switch (functionCode)

@@ -2,7 +2,7 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V.DataConversions
 {
     /// <summary>
     /// The function byte of a record header, shown as the function name that starts the record's
-    /// group mark (see getSubfuctionType in Solar1000VParse for the codes).
+    /// group mark (see getSubfunctionType in Solar1000VParse for the codes).
     /// </summary>
     internal class SFT1000V_Data_FUNCTION : DecodeOnlyType
     {
