@@ -239,23 +239,19 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
                             }
                         if (rg.iv_curve_points_Meas != null)
                         {
-                            IvCurvePoints ivCurve = rg.iv_curve_points_Meas;
-                            InterpretIVCurve(response, ivCurve);
+                            InterpretIVCurve(response, rg.iv_curve_points_Meas);
                         }
                         if (rg.iv_curve_points_NomMin != null)
                         {
-                            IvCurvePoints ivCurve = rg.iv_curve_points_NomMin;
-                            InterpretIVCurve(response, ivCurve);
+                            InterpretIVCurve(response, rg.iv_curve_points_NomMin);
                         }
                         if (rg.iv_curve_points_NomMax != null)
                         {
-                            IvCurvePoints ivCurve = rg.iv_curve_points_NomMax;
-                            InterpretIVCurve(response, ivCurve);
+                            InterpretIVCurve(response, rg.iv_curve_points_NomMax);
                         }
                         if (rg.iv_curve_points_Stc != null)
                         {
-                            IvCurvePoints ivCurve = rg.iv_curve_points_Stc;
-                            InterpretIVCurve(response, ivCurve);
+                            InterpretIVCurve(response, rg.iv_curve_points_Stc);
                         }
                     }
                     break;
@@ -551,23 +547,19 @@ namespace IxveTec.Smft1000.SerialCom.SynoBex.Solar1000V
                     }
                     if (resultGroup.iv_curve_points_Meas != null)
                     {
-                        List<IVCurveModel> ivpoints = IvCurveGetValues(resultGroup.iv_curve_points_Meas);
-                        testStep.IvCurvePointsMeas = ivpoints;
+                        testStep.IvCurvePointsMeas = IvCurveGetValues(resultGroup.iv_curve_points_Meas);
                     }
                     if (resultGroup.iv_curve_points_NomMin != null)
                     {
-                        List<IVCurveModel> ivpoints = IvCurveGetValues(resultGroup.iv_curve_points_NomMin);
-                        testStep.IvCurvePointsNomMin = ivpoints;
+                        testStep.IvCurvePointsNomMin = IvCurveGetValues(resultGroup.iv_curve_points_NomMin);
                     }
                     if (resultGroup.iv_curve_points_NomMax != null)
                     {
-                        List<IVCurveModel> ivpoints = IvCurveGetValues(resultGroup.iv_curve_points_NomMax);
-                        testStep.IvCurvePointsNomMax = ivpoints;
+                        testStep.IvCurvePointsNomMax = IvCurveGetValues(resultGroup.iv_curve_points_NomMax);
                     }
                     if (resultGroup.iv_curve_points_Stc != null)
                     {
-                        List<IVCurveModel> ivpoints = IvCurveGetValues(resultGroup.iv_curve_points_Stc);
-                        testStep.IvCurvePointsStc = ivpoints;
+                        testStep.IvCurvePointsStc = IvCurveGetValues(resultGroup.iv_curve_points_Stc);
                     }
                     // Runs after all subresults and parameters are collected, because it looks
                     // them up by name and moves or removes them.
