@@ -821,9 +821,9 @@ public class TestStepConstants
 
         // Irradiance and temperature are looked up among Parameters by subresult names; the lookup
         // fails unless the parameter list carries entries with those names.
-        ParameterModel paramIrradition =
+        ParameterModel paramIrradiance =
             testResult.Parameters.FirstOrDefault(o => o.Name == SR_DefaultNameSolarIrradiance);
-        if (paramIrradition == null)
+        if (paramIrradiance == null)
         {
             return null;
         }
@@ -930,7 +930,7 @@ public class TestStepConstants
         }
 
         double irradiance;
-        if (!double.TryParse(paramIrradition.Value, out irradiance))
+        if (!double.TryParse(paramIrradiance.Value, out irradiance))
         {
             return null;
         }
@@ -1359,19 +1359,19 @@ public class TestStepConstants
     public static uint GetFWNumberFromString(string inputFwVersion)
     {
         int indexFirstPoint = GetNthIndex(inputFwVersion, '.', 1);
-        int indexSecondtPoint = GetNthIndex(inputFwVersion, '.', 2);
-        int indexThirdtPoint = GetNthIndex(inputFwVersion, '.', 3);
-        if (indexThirdtPoint == -1)
+        int indexSecondPoint = GetNthIndex(inputFwVersion, '.', 2);
+        int indexThirdPoint = GetNthIndex(inputFwVersion, '.', 3);
+        if (indexThirdPoint == -1)
         {
-            indexThirdtPoint = inputFwVersion.Length;
+            indexThirdPoint = inputFwVersion.Length;
         }
 
 
         string firstNumber = inputFwVersion.Substring(0, indexFirstPoint);
         string secondNumber =
-            inputFwVersion.Substring(indexFirstPoint + 1, (indexSecondtPoint) - indexFirstPoint - 1);
+            inputFwVersion.Substring(indexFirstPoint + 1, (indexSecondPoint) - indexFirstPoint - 1);
         string thirdNumber =
-            inputFwVersion.Substring(indexSecondtPoint + 1, (indexThirdtPoint) - indexSecondtPoint - 1);
+            inputFwVersion.Substring(indexSecondPoint + 1, (indexThirdPoint) - indexSecondPoint - 1);
 
         string result = firstNumber + "000000";
         secondNumber = secondNumber + "000";
