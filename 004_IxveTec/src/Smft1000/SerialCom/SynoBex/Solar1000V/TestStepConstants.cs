@@ -394,7 +394,7 @@ public class TestStepConstants
         {
             double isc = Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameISC).FirstOrDefault()
                 .Value);
-            double beta = Convert.ToDouble(iscTestStep.Parameters
+            double alpha = Convert.ToDouble(iscTestStep.Parameters
                 .Where(o => o.Name == PM_DefaultNameISCTempCoefficient).FirstOrDefault().Value);
             double tcell = Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameTemperature)
                 .FirstOrDefault().Value);
@@ -405,9 +405,9 @@ public class TestStepConstants
                 Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameNumberOfStringsInParallel)
                     .FirstOrDefault().Value);
             // Isc limit: datasheet Isc scaled by measured irradiance over 1000 W/m² and by
-            // temperature, times parallel strings, minus 5%. Example: 9 A at 800 W/m², beta 0.05,
+            // temperature, times parallel strings, minus 5%. Example: 9 A at 800 W/m², alpha 0.05,
             // 45 °C, 2 strings gives 9 * 0.8 / 0.99 * 2 * 0.95 ≈ 13.8 A.
-            double result = isc * irradiance / 1000 / (1 + beta / 100 * (25 - tcell)) * numberOfStringsInParallel;
+            double result = isc * irradiance / 1000 / (1 + alpha / 100 * (25 - tcell)) * numberOfStringsInParallel;
             result *= 0.95;
             return ">" + System.Math.Round(result, 1).ToString("F1");
         }
@@ -417,17 +417,17 @@ public class TestStepConstants
         }
     }
 
-    public static string GetIopLimit(TestResultModel iscTestStep)
+    public static string GetIopLimit(TestResultModel iopTestStep)
     {
         try
         {
-            double impp = Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameImpp)
+            double impp = Convert.ToDouble(iopTestStep.Parameters.Where(o => o.Name == PM_DefaultNameImpp)
                 .FirstOrDefault().Value);
             double irradiance = Convert.ToDouble(
-                iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameSolarIrradiance)
+                iopTestStep.Parameters.Where(o => o.Name == PM_DefaultNameSolarIrradiance)
                     .FirstOrDefault().Value);
             double numberOfStringsInParallel =
-                Convert.ToDouble(iscTestStep.Parameters.Where(o => o.Name == PM_DefaultNameNumberOfStringsInParallel)
+                Convert.ToDouble(iopTestStep.Parameters.Where(o => o.Name == PM_DefaultNameNumberOfStringsInParallel)
                     .FirstOrDefault().Value);
             // Operating-current limit uses Impp scaled only by irradiance, with no temperature
             // correction. Example: 8.5 A at 900 W/m², 2 strings gives 8.5 * 0.9 * 2 * 0.95 ≈ 14.5
@@ -445,17 +445,17 @@ public class TestStepConstants
     /// <summary>
     /// String variant of the Isc limit, without the "&gt;" prefix.
     /// </summary>
-    public static string GetIscLimit(string isc, string aplha, string tcell, string irradiance,
+    public static string GetIscLimit(string isc, string alpha, string tcell, string irradiance,
         string numberOfStringsInParallel)
     {
         try
         {
             double dIsc = Convert.ToDouble(isc);
-            double dbeta = Convert.ToDouble(aplha);
+            double dalpha = Convert.ToDouble(alpha);
             double dtcell = Convert.ToDouble(tcell);
             double dirradiance = Convert.ToDouble(irradiance);
             double dnumberOfStringsInParallel = Convert.ToDouble(numberOfStringsInParallel);
-            double result = dIsc * dirradiance / 1000 / (1 + dbeta / 100 * (25 - dtcell)) * dnumberOfStringsInParallel;
+            double result = dIsc * dirradiance / 1000 / (1 + dalpha / 100 * (25 - dtcell)) * dnumberOfStringsInParallel;
             result *= 0.95;
             return System.Math.Round(result, 1).ToString("F1");
         }
@@ -947,14 +947,14 @@ public class TestStepConstants
             return null;
         }
 
-        double b;
-        if (!double.TryParse(paramISCTempCoeff.Value, out b))
+        double alpha;
+        if (!double.TryParse(paramISCTempCoeff.Value, out alpha))
         {
             return null;
         }
 
-        double c;
-        if (!double.TryParse(paramVOCTempCoeff.Value, out c))
+        double beta;
+        if (!double.TryParse(paramVOCTempCoeff.Value, out beta))
         {
             return null;
         }
@@ -982,13 +982,13 @@ public class TestStepConstants
             // irradiance 800 gives 8 * (1000/800 - 1) = 2 A added before the temperature term.
             double curr = Convert.ToDouble(testResult.IvCurvePointsMeas[i].I) +
                           iscMeas * (1000 / irradiance - 1) +
-                          nParallelStrings * isc * (b / 100) * (25 - tMeas);
+                          nParallelStrings * isc * (alpha / 100) * (25 - tMeas);
             var roundedParameterCurr = System.Math.Round(curr, 2);
             var roundedCurr = System.Math.Round(curr, 1);
             // Voltage is shifted only by the Voc temperature term for the whole string; irradiance
-            // does not change the voltage here. Example: 20 modules, Voc 40, c -0.3, tMeas 45
+            // does not change the voltage here. Example: 20 modules, Voc 40, beta -0.3, tMeas 45
             // gives 20 * 40 * -0.003 * -20 = +48 V.
-            double volt = Convert.ToDouble(testResult.IvCurvePointsMeas[i].U) + nPanelStrings * voc * (c / 100) * (25 - tMeas);
+            double volt = Convert.ToDouble(testResult.IvCurvePointsMeas[i].U) + nPanelStrings * voc * (beta / 100) * (25 - tMeas);
             var roundedParameterVolt = System.Math.Round(volt, 2);
             var roundedVolt = System.Math.Round(volt, 1);
             iVCurveResultModel.IVCurveStcPoints.Add(new IVCurveModel()
