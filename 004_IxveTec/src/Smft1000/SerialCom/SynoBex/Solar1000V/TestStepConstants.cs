@@ -731,7 +731,7 @@ public class TestStepConstants
 
         for (int i = 0; i < nPoints; i++)
         {
-            double u = (double)i * stepVoc;
+            double u = i * stepVoc;
             double I0 = isc * (1 - System.Math.Exp(aVoc * (u - voc)));
             // The factor scales both voltage and current of the per-module curve, together with
             // the module and string counts.
@@ -1375,8 +1375,7 @@ public class TestStepConstants
 
         string result = firstNumber + "000000";
         secondNumber = secondNumber + "000";
-        uint resultNo = Convert.ToUInt32(result) + Convert.ToUInt32(secondNumber) + Convert.ToUInt32(thirdNumber);
-        return resultNo;
+        return Convert.ToUInt32(result) + Convert.ToUInt32(secondNumber) + Convert.ToUInt32(thirdNumber);
     }
 
     /// <summary>
