@@ -28,11 +28,6 @@ public sealed class SessionLog : IDisposable
         set;
     } = true;
 
-    /// <summary>
-    /// Not used in the code shown.
-    /// </summary>
-    private const int NoteWidth = 24;
-
     private static readonly string Rule = new('-', 78);
 
     private readonly object _gate = new();
