@@ -227,9 +227,7 @@ namespace DataDownloader.ViewModels
         // one may still be growing, so those always get checked.
         private bool CouldHaveChanged(SessionLogFile entry)
         {
-            // This compares against the literal outcome text, so it must match exactly what
-            // SessionLogFile reports for an unfinished run, ellipsis character included.
-            return !_seen.ContainsKey(entry.Path) || entry.Outcome == "Running…" || ReferenceEquals(entry, SelectedEntry);
+            return !_seen.ContainsKey(entry.Path) || entry.Outcome == SessionLogFile.Running || ReferenceEquals(entry, SelectedEntry);
         }
 
         private bool HasChanged(string path)
