@@ -24,7 +24,7 @@ public static class SessionLogCatalog
             }
 
             // Newest first by name, which is by start time: the stamp leads.
-            return Directory.EnumerateFiles(folder, "*.log", SearchOption.TopDirectoryOnly)
+            return Directory.EnumerateFiles(folder, SessionLogName.SearchPattern, SearchOption.TopDirectoryOnly)
                 .OrderByDescending(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
         }
