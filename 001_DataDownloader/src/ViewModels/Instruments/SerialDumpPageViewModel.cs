@@ -419,7 +419,7 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
         try
         {
             // The meter advertises its model code rather than its display name.
-            var found = await _bluetooth.ScanAsync("SELMETRA SFT RU", ScanDuration, _cancellation.Token);
+            var found = await _bluetooth.ScanAsync(BleByteTransport.AdvertisedNamePrefix, ScanDuration, _cancellation.Token);
 
             // The current choice is captured before the list is cleared, because clearing can
             // reset the bound selection.
