@@ -39,7 +39,7 @@ namespace DataDownloader.ViewModels.Instruments
             // page as they are.
             ArgumentNullException.ThrowIfNull(device);
 
-            string page = string.IsNullOrWhiteSpace(device.Page) ? "Standard" : device.Page;
+            string page = string.IsNullOrWhiteSpace(device.Page) ? Device.StandardPageKey : device.Page;
 
             if (string.Equals(page, FileImportPageKey, StringComparison.OrdinalIgnoreCase))
             {
@@ -66,16 +66,15 @@ namespace DataDownloader.ViewModels.Instruments
                 return new SerialDumpPageViewModel(device, dialogService, reportStatus, catalog);
             }
 
-            // This name, like "Standard", is matched as a literal rather than through a constant,
-            // and it is not listed in DriverPageKeys.
-            if (string.Equals(page, "NotImplemented", StringComparison.OrdinalIgnoreCase))
+            // This name, like the standard page's, is not listed in DriverPageKeys.
+            if (string.Equals(page, Device.NotImplementedPageKey, StringComparison.OrdinalIgnoreCase))
             {
                 return new NotImplementedPageViewModel(device, dialogService, reportStatus);
             }
 
             // An unknown name is reported and then shown as the standard page rather than failing.
             // A blank Page falls back silently.
-            if (!string.Equals(page, "Standard", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(page, Device.StandardPageKey, StringComparison.OrdinalIgnoreCase))
             {
                 reportStatus($"'{device.Name}' asks for an unknown page '{device.Page}'; showing the standard page.");
             }
