@@ -1,7 +1,7 @@
 namespace DataDownloader.Communications.Serial;
 
 /// <summary>
-/// One port the wizard's detect step obtained from <see cref="SerialPortScanner.GetSystemPortsAsync"/> and explained.
+/// One port the wizard's detect step obtained from <see cref="ISerialPortEnumerator.List"/> and explained.
 /// </summary>
 /// <param name="Port">The port itself.</param>
 /// <param name="Confidence">How strongly this PC believes it is where the instrument lives.</param>

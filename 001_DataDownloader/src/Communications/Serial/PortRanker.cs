@@ -3,7 +3,7 @@ using DataDownloader.Models;
 namespace DataDownloader.Communications.Serial;
 
 /// <summary>
-/// Turns what <see cref="SerialPortScanner.GetSystemPortsAsync"/> reports into the order a port is worth looking for
+/// Turns what <see cref="ISerialPortEnumerator.List"/> reports into the order a port is worth looking for
 /// an instrument on. Pure: it never touches the registry or SetupAPI, so it is the one part of port detection a unit
 /// test can exercise exhaustively.
 /// </summary>
