@@ -824,12 +824,10 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
             transport.OnEvent = log.Wire;
         }
 
-        IByteTransport buffered = transport;
-
         // A wrong port is the commonest way this goes wrong, and identification
         // is what catches it before a single reading is requested from the
         // wrong instrument.
-        var meter = InstrumentIdentifier.TryIdentify(driver, buffered, clock);
+        var meter = InstrumentIdentifier.TryIdentify(driver, transport, clock);
 
         if (meter is null)
         {
@@ -842,7 +840,7 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
                         ? "The Bluetooth device answered, but it does not look like a " + driver.DisplayName +
                           ". Check that the right instrument was picked from the list."
                         : IsWiFi
-                            ? $"Something at {buffered.Describe()} answered, but it does not look " +
+                            ? $"Something at {transport.Describe()} answered, but it does not look " +
                               $"like a {driver.DisplayName}. Check that this computer is still joined " +
                               "to the instrument's WiFi network rather than your usual one."
                     : $"The instrument on {settings.SerialPort} answered, but it does not look " +
@@ -871,12 +869,12 @@ public class SerialDumpPageViewModel : InstrumentPageViewModel
         return DumpRunner.Run(
             driver,
             meter,
-            buffered,
+            transport,
             clock,
             new DumpSettings
             {
                 OutputFolder = destinationFolder,
-                PortDescription = buffered.Describe(),
+                PortDescription = transport.Describe(),
                 Timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss"),
                 ToolVersion = AppVersion.Display,
                 OnActivity = OnActivityReported,
