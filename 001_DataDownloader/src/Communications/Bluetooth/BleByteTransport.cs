@@ -238,9 +238,7 @@ public sealed class BleByteTransport : IByteTransport
     {
         var pdu = _write.Service.Session?.MaxPduSize;
 
-        int? available = pdu is null ? null : pdu.Value - AttHeaderBytes;
-        var chunk = available ?? 0;
-        return Math.Max(MinimumWriteChunk, chunk);
+        return Math.Max(MinimumWriteChunk, pdu is null ? 0 : pdu.Value - AttHeaderBytes);
     }
 
     private async Task<GattCommunicationStatus> WriteChunkAsync(byte[] chunk)
