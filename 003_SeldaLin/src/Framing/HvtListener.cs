@@ -77,12 +77,12 @@ public static class HvtListener
         int silences = 0;
         do
         {
-            bool silent;
-            // Here silent is true when a byte was read and false when the read timed out empty.
-            try { transport.ReadExact(one); silent = true; }
-            catch (TransportTimeoutException ex) when (ex.Got == 0) { silent = false; }
+            bool received;
+            // Here received is true when a byte was read and false when the read timed out empty.
+            try { transport.ReadExact(one); received = true; }
+            catch (TransportTimeoutException ex) when (ex.Got == 0) { received = false; }
 
-            if (silent)
+            if (received)
             {
                 wire.Add(one[0]);
                 if (one[0] == '#') return;
