@@ -62,7 +62,7 @@ public static class PacketLink
         var bytes = new List<byte> { Dle, Stx, cb };
         // The CRC starts at 0xffff and covers the control byte, the escaped body and the DLE+ETX
         // trailer, but not the DLE+STX preamble.
-        var c = Checksums.Crc16(0xffff, [cb]);
+        var crc = Checksums.Crc16(0xffff, [cb]);
         foreach (var b in info)
         {
             bytes.Add(b);
@@ -71,20 +71,20 @@ public static class PacketLink
             if (b == Dle)
             {
                 bytes.Add(Dle);
-                c = Checksums.Crc16(c, [Dle, Dle]);
+                crc = Checksums.Crc16(crc, [Dle, Dle]);
             }
             else
             {
-                c = Checksums.Crc16(c, [b]);
+                crc = Checksums.Crc16(crc, [b]);
             }
         }
         bytes.Add(Dle);
         bytes.Add(Etx);
-        c = Checksums.Crc16(c, [Dle, Etx]);
+        crc = Checksums.Crc16(crc, [Dle, Etx]);
         // Both CRC bytes are complemented, low byte first; the receiver checks that CRC xor
         // received value equals 0xffff.
-        bytes.Add((byte)(~(c & 0xff)));
-        bytes.Add((byte)(~(c >> 8)));
+        bytes.Add((byte)(~(crc & 0xff)));
+        bytes.Add((byte)(~(crc >> 8)));
         return [.. bytes];
     }
 
