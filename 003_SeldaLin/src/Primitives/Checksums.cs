@@ -92,8 +92,7 @@ public static class Checksums
     /// </summary>
     public static ushort Crc16(ushort crc, ReadOnlySpan<byte> data)
     {
-        ReadOnlySpan<byte> span = data;
-        foreach (byte b in span)
+        foreach (byte b in data)
         {
             // The low byte of the running CRC picks the table row because the polynomial is
             // reflected.
