@@ -19,7 +19,7 @@ public readonly record struct BinaryField(int Start, int Size, ushort Mask = 0xF
     {
         uint value = Raw(record);
         // Masks apply only to fields of one or two bytes; wider fields return the whole raw value.
-        if (Size >= 3 || Mask == 0xFFFF) return value;
+        if (Size >= 3 || Mask == WholeField) return value;
         uint mask = Mask;
         if (mask == 0) return 0;
         value &= mask;
@@ -34,7 +34,7 @@ public readonly record struct BinaryField(int Start, int Size, ushort Mask = 0xF
     public long ReadSigned(ReadOnlySpan<byte> record)
     {
         long value = ReadUnsigned(record);
-        if (Mask != 0xFFFF) return value;
+        if (Mask != WholeField) return value;
         // Values above the threshold are negative; for one byte, 0xFF gives -1. Four-byte fields
         // are read through an int cast.
         long threshold = Size switch { 1 => 0x7F, 2 => 0x7FFF, 3 => 0x7FFFFF, _ => -1 };
