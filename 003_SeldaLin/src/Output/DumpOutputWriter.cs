@@ -184,7 +184,7 @@ public sealed class DumpOutputWriter
         ArgumentNullException.ThrowIfNull(events);
 
         File.WriteAllText(
-            Path.Combine(Directory, "session.capture.jsonl"),
+            Path.Combine(Directory, WireCapture.FileName),
             WireCapture.Write(header, events),
             Utf8NoBom);
     }
