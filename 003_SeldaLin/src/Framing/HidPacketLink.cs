@@ -108,6 +108,6 @@ public static class HidPacketLink
             answer.AddRange(continuation[2..9]);
         }
         // Padding is cut off: for 8 answer bytes, 4 + 7 = 11 are read and 8 kept.
-        return (pass, answer.ToArray().Take(length).ToArray());
+        return (pass, answer.Take(length).ToArray());
     }
 }
