@@ -95,7 +95,7 @@ public static class HidPacketLink
 
         var answer = new List<byte>(length);
         // Bytes 5 to 8: the first four answer bytes.
-        answer.AddRange(first[5..9]);
+        answer.AddRange(first[5..FrameSize]);
 
         // Continuation numbering goes on from the first reply packet's number, without the flag.
         byte count = (byte)((sent + 1) & MaxCount);
@@ -105,7 +105,7 @@ public static class HidPacketLink
             transport.ReadExact(continuation);
             count = count >= MaxCount ? (byte)0 : (byte)(count + 1);
             if (continuation[1] != count) throw ProtoException.Malformed($"hid continuation count 0x{continuation[1]:x2}, expected 0x{count:x2}");
-            answer.AddRange(continuation[2..9]);
+            answer.AddRange(continuation[2..FrameSize]);
         }
         // Padding is cut off: for 8 answer bytes, 4 + 7 = 11 are read and 8 kept.
         return (pass, answer.Take(length).ToArray());
