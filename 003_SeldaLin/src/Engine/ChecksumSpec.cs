@@ -23,7 +23,7 @@ public abstract record ChecksumSpec
 
     /// <param name="Kind">Which wire encoding the device uses for the checksum.</param>
     /// <param name="Size">Trailing checksum bytes read from the wire after the payload.</param>
-    /// <param name="Seed">Starting value for accumulating ops (Sum16/Sum32/CrcCcitt). Unused by Xor/Bcc.</param>
+    /// <param name="Seed">Starting value of the sum or CRC.</param>
     /// <param name="IncludeAutocount">Whether the autocount bytes are folded into the checksum range.</param>
     public sealed record Some(
         ChecksumKind Kind,

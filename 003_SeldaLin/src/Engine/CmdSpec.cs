@@ -2,11 +2,8 @@ namespace SeldaLin.Engine;
 
 /// <summary>
 /// Command specification. Every property the request layer consults lives
-/// here. Family enum is gone, we switch on transport shape
-/// (<see cref="IAdapter.Category"/>) and on the specific command's data.
-/// Live ranges are gone, replaced by <see cref="FixedCount"/> +
-/// <see cref="ByteOrder"/>, mirroring the SDK SourceCommand/OutputCommand
-/// pair (Init sets NResult and optionally calls Reverse(6)).
+/// here; the engine switches on the command's <see cref="Payload"/> and on the
+/// specific command's data.
 /// </summary>
 public sealed record CmdSpec
 {
@@ -31,7 +28,7 @@ public sealed record CmdSpec
     /// <summary>
     /// Command-rule byte count. A positive integer for commands whose response length is fixed,
     /// 0 for everything else (variable-length or commands with no payload at all).
-    /// Replaces the older <c>NResult</c> name: it describes a property of the command spec
+    /// It describes a property of the command spec
     /// (the protocol fixing how many bytes for some commands), not a per-read count.
     /// </summary>
     public int FixedCount { get; init; }
@@ -47,8 +44,8 @@ public sealed record CmdSpec
 
     /// <summary>
     /// Hard cap on bytes the receive loop will accept for this command in variable-payload
-    /// phases (PayloadKind.AsciiHex / BinaryBurst). If a response would exceed the cap, the
-    /// runner raises <see cref="ProtocolException"/> rather than reading further. Defends memory
+    /// phases. If a response would exceed the cap, the
+    /// runner raises <see cref="ProtoException"/> rather than reading further. Defends memory
     /// against a runaway sender. Default 64 KB is generous relative to every observed
     /// binary sweep size (largest is ~14 KB for 910 DCV at 500 samples); 45x sweeps top
     /// out around 1–2 KB.
