@@ -106,7 +106,7 @@ public class TestStepConstants
     public const string TESTGROUP_AUTO = "Auto";
 
     public const string ResultType_Visual = "Visual Inspection";
-    public const string ResultType_EquipotentialBounding = "Equipotential Bonding";
+    public const string ResultType_EquipotentialBonding = "Equipotential Bonding";
     public const string ResultType_ContinuityLightningProtection = "Continuity of Lightning Protection Conductors";
     public const string ResultType_PolarityCheck = "Polarity Check";
     public const string ResultType_OpenCircuitVoltage = "Open Circuit Voltage (Voc)";
@@ -298,7 +298,7 @@ public class TestStepConstants
 
     //Marks for GUI_Models
 
-    public const string GROUP_MARK_VisuaInspection = "Visual Inspection";
+    public const string GROUP_MARK_VisualInspection = "Visual Inspection";
     public const string GROUP_MARK_RLOOneShot = "RLO-One Shot";
     public const string GROUP_MARK_RLOContPlus = "RLO-Cont. +";
     public const string GROUP_MARK_RLOContMinus = "RLO-Cont. -";
