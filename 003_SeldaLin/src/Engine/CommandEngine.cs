@@ -189,7 +189,7 @@ public static class CommandEngine
             // seed is added back when verifying. For additive sums, it is the byte sum of the
             // autocount text.
             checksumSeedExtra = cs.Kind == ChecksumKind.Crc16
-                ? unchecked((uint)(Checksums.Crc16((ushort)cs.Seed, text) - cs.Seed))
+                ? unchecked(Checksums.Crc16((ushort)cs.Seed, text) - cs.Seed)
                 : text.Aggregate(0u, (sum, value) => sum + value);
         }
 
